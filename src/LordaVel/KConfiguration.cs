@@ -7,7 +7,6 @@ using System.Web.UI.WebControls;
 using System.Web.UI.WebControls.WebParts;
 using QuatefenShareCommon;
 using KSecure;
-using GALVOLINHandler;
 using System.Security.Cryptography;
 using MySql.Data.MySqlClient;
 using LordaVel;
