@@ -385,7 +385,7 @@ namespace LordaVel
             long user_master_id = -1;
             // This match is case-sensitive. The ID parse sits outside the try, so a non-numeric
             // prefix or a null email throws to the caller.
-            if (strEmail.Contains("_admin_no_email@vendor.example"))
+            if (strEmail.Contains("_admin_no_email@quatefen.com"))
             {
                 // For example, an address starting with "42_" followed by the admin suffix gives
                 // 42.
@@ -509,11 +509,11 @@ namespace LordaVel
                     // The suffix check works on the lower-cased address, so it ignores case. The
                     // ID is whatever remains after removing the suffix; a non-numeric remainder is
                     // caught, logged, and gives false.
-                    if (email1.ToLower().EndsWith("_admin_no_email@vendor.example"))
+                    if (email1.ToLower().EndsWith("_admin_no_email@quatefen.com"))
                     {
                         //get domain user_master_id 
 
-                        string strUsermasterID = email1.ToLower().Replace("_admin_no_email@vendor.example", "");
+                        string strUsermasterID = email1.ToLower().Replace("_admin_no_email@quatefen.com", "");
                         long user_master_id = Convert.ToInt64(strUsermasterID);
                         strSql = "SELECT user_master.ishybrid FROM user_master WHERE user_master_id=@user_master_id";
                         command = new MySqlCommand(strSql, connection);

@@ -53,7 +53,7 @@ namespace LordaVel
                         KHelperFunctions.KHelper.fnCaptureExceptionToLogs("LordaVel", "Application", MethodBase.GetCurrentMethod().ToString(), null, strError);
 
                         //Remove the added email address
-                        string strFakeEmailAddress = nUserMasterID.ToString() + "_admin_no_email@mail.example";
+                        string strFakeEmailAddress = nUserMasterID.ToString() + "_admin_no_email@quatefen.com";
 
                         //Delete the physical
                         fnDeletePhysicalKeysRelatedToEmailAddress(strFakeEmailAddress, connection);
@@ -74,7 +74,7 @@ namespace LordaVel
             catch (Exception excep)
             {
                 //Remove the added email address
-                string strFakeEmailAddress = nUserMasterID.ToString() + "_admin_no_email@mail.example";
+                string strFakeEmailAddress = nUserMasterID.ToString() + "_admin_no_email@quatefen.com";
                 // If this cleanup throws, the exception leaves the catch block and the log call
                 // below is skipped.
                 fnDeletePhysicalKeysRelatedToEmailAddress(strFakeEmailAddress, connection);
@@ -323,7 +323,7 @@ namespace LordaVel
             try
             {
                 //Generate key
-                string strFakeEmailAddress = nUserMasterID.ToString() + "_admin_no_email@mail.example";
+                string strFakeEmailAddress = nUserMasterID.ToString() + "_admin_no_email@quatefen.com";
                 DateTime dtNow = DateTime.UtcNow;
                 string strValidFrom = dtNow.ToString("yyyy-MM-dd 00:00:00");
                 // Validity runs from the start of the current UTC day to 23:59:59 on the same day
@@ -624,7 +624,7 @@ namespace LordaVel
 
                             if (nCorporateID != -1)
                             {
-                                string strServiceEmail = nCorporateID.ToString() + "_admin_no_email@mail.example";
+                                string strServiceEmail = nCorporateID.ToString() + "_admin_no_email@quatefen.com";
 
                                 List<Hybrid.ServiceAccountDetailsHybrid> listServiceAccountDetails = fnGetServiceAccountEmails(strServiceEmail, connection);
                                 string strPublicKey = fnGetPublicKeyForEmailAddress(strServiceEmail, connection);
