@@ -5,6 +5,9 @@ set -euo pipefail
 cd "$(dirname "$0")/.."
 export MONO_IOMAP=all
 dotnet build src/LordaVel/LordaVel.csproj
+rm -rf /tmp/lordavel
+bash scripts/db.sh start
+trap 'bash scripts/db.sh stop' EXIT
 set +e
 dotnet test tests/LordaVel.Tests/LordaVel.Tests.csproj 2>&1 | tee /tmp/lordavel-test.log
 status=${PIPESTATUS[0]}
