@@ -6,8 +6,8 @@ cd "$(dirname "$0")/.."
 export MONO_IOMAP=all
 dotnet build src/LordaVel/LordaVel.csproj
 rm -rf /tmp/lordavel
-bash scripts/db.sh start
-trap 'bash scripts/db.sh stop' EXIT
+bash scripts/service.sh start
+trap 'bash scripts/service.sh stop' EXIT
 set +e
 dotnet test tests/LordaVel.Tests/LordaVel.Tests.csproj 2>&1 | tee /tmp/lordavel-test.log
 status=${PIPESTATUS[0]}
