@@ -2128,7 +2128,7 @@ namespace JALNOFENAuth
                 if (xmlParameters.SelectSingleNode("/parameters/Phone") != null)
                 {
                     strPhone = xmlParameters.SelectSingleNode("/parameters/Phone").InnerText;
-                    if (!string.IsNullOrEmpty(strOTP))
+                    if (!string.IsNullOrEmpty(strPhone))
                     {
                         string dd = "";
                         if (SymmIOS.Decrypt(strPhone, KSecure.Constants.IOSEXCHANGE, out dd))

@@ -80,7 +80,9 @@ namespace KHelperFunctions
         }
 
         /// <summary>
-        /// Sends from the configured address; the inviter, when given, is the Reply-To.
+        /// Sends from the configured address; the inviter, when given, is the Reply-To. The
+        /// delivery method and pickup folder are taken from the section here, since Mono's
+        /// SmtpClient reads only the network settings from it.
         /// </summary>
         private static bool fnSend(string strTo, string strReplyToEmail, string strReplyToName, string strSubject, string strBody, bool bHtml)
         {
@@ -90,6 +92,11 @@ namespace KHelperFunctions
                 using (MailMessage message = new MailMessage())
                 using (SmtpClient client = new SmtpClient())
                 {
+                    if (smtp != null && smtp.DeliveryMethod == SmtpDeliveryMethod.SpecifiedPickupDirectory)
+                    {
+                        client.DeliveryMethod = SmtpDeliveryMethod.SpecifiedPickupDirectory;
+                        client.PickupDirectoryLocation = smtp.SpecifiedPickupDirectory.PickupDirectoryLocation;
+                    }
                     message.From = new MailAddress(smtp != null && !string.IsNullOrEmpty(smtp.From) ? smtp.From : "noreply@quatefen.com");
                     message.To.Add(strTo);
                     if (!string.IsNullOrEmpty(strReplyToEmail))
