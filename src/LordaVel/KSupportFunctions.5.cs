@@ -82,7 +82,7 @@ namespace LordaVel
                                 {
                                     strLoginReturn += "false";
                                 }
-                                strLoginReturn += "</superuser><usertype>" + nUserType.ToString() + "</usertype><name>" + strName.ToString() + "</name><changepassword>" + bRequireChangePassword.ToString() + "</changepassword><tref>" + strTREF + "</tref><addons_allow_notifications>" + bAddonNotificationEnabled.ToString() + "</addons_allow_notifications><need_to_back_up_keys>" + bUserNeedsToBackupIdentities.ToString() + "</need_to_back_up_keys><ishybrid>" + bIsHybrid.ToString() + "</ishybrid><isbetatester>" + bIsBetaTester.ToString() + "</isbetatester><addons_enable_gss>" + addons_enable_gss.ToString() + "</addons_enable_gss></login_data>";
+                                strLoginReturn += "</superuser><usertype>" + nUserType.ToString() + "</usertype><name>" + strName.ToString().Replace("&", "and").Replace(">", "").Replace("<", "").Replace("'", "") + "</name><changepassword>" + bRequireChangePassword.ToString() + "</changepassword><tref>" + strTREF + "</tref><addons_allow_notifications>" + bAddonNotificationEnabled.ToString() + "</addons_allow_notifications><need_to_back_up_keys>" + bUserNeedsToBackupIdentities.ToString() + "</need_to_back_up_keys><ishybrid>" + bIsHybrid.ToString() + "</ishybrid><isbetatester>" + bIsBetaTester.ToString() + "</isbetatester><addons_enable_gss>" + addons_enable_gss.ToString() + "</addons_enable_gss></login_data>";
                                 strReturn = KHelperFunctions.KHelper.fnGenerateReturnXML("jalnofen", "true", "ok", strLoginReturn);
                             }
                             else
@@ -348,8 +348,9 @@ namespace LordaVel
                 {
                     // Type 4 users, and type 3 users with no stored hash, are checked by opening
                     // their keys with the password instead of comparing a hash. The flag is reset
-                    // so that only that check can set it, and bIgnorePassword does not skip it.
-                    if (nUserType == 4 || (nUserType == 3 && string.IsNullOrEmpty(strHashedPassword)))
+                    // so that only that check can set it. bIgnorePassword skips it, as it skips
+                    // the hash check.
+                    if (!bIgnorePassword && (nUserType == 4 || (nUserType == 3 && string.IsNullOrEmpty(strHashedPassword))))
                     {
                         bLoginSuccessful = false;
                         long nEnterpriseUserID = -1;
@@ -520,7 +521,7 @@ namespace LordaVel
                             }
 
                             // When no addresses are found, the login fails.
-                            for (int nIndex = 0; nIndex < colListOfEmails.Count; nIndex++)
+                            for (int nIndex = 0; nIndex < colListOfEmails.Count && !bLoginSuccessful; nIndex++)
                             {
                                 string strEmail = colListOfEmails[nIndex];
                                 bLoginSuccessful = fnTryOpeningKeyWithPassword(strEmail, strPlainPassword, strFileFolder, connection);

@@ -20,14 +20,6 @@ namespace LordaVel.Tests
         }
 
         [Fact]
-        public void CheckLoginIdOfAnUnknownLoginIsNotRegistered()
-        {
-            XmlDocument reply = Service.Call("kauth", "CHECK_LOGIN_ID", "<parameters><loginid>" + TestData.NewEmail() + "</loginid></parameters>");
-            Assert.Equal("false", reply.Text("/jalnofen/result"));
-            Assert.Equal("This login ID is not registered with Quatefen", reply.Text("/jalnofen/message"));
-        }
-
-        [Fact]
         public void QuestionsListComesEncryptedAndFallsBackToEnglish()
         {
             foreach (string strLanguage in new[] { "en-GB", "fr-FR" })

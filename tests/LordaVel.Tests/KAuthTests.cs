@@ -1,0 +1,91 @@
+using System.Xml;
+using Xunit;
+using static LordaVel.Tests.TwoFactorTests;
+
+namespace LordaVel.Tests
+{
+    [Collection("db")]
+    public class KAuthTests
+    {
+        private readonly DbFixture db;
+
+        public KAuthTests(DbFixture fixture)
+        {
+            db = fixture;
+        }
+
+        private static string LoginXml(string strLoginID, string strPassword)
+        {
+            return "<jalnofen><loginid>" + strLoginID + "</loginid><password>" + E(strPassword) + "</password></jalnofen>";
+        }
+
+        [Fact]
+        public void IndividualLogsInReadsDetailsAndLogsOut()
+        {
+            string strEmail = TestData.NewEmail();
+            TestData.CreateIndividual(db, strEmail, "Passw0rd!", out string strKeysID);
+
+            XmlDocument login = Service.Call("KAuth", "LOGIN", LoginXml(strEmail, "Passw0rd!"));
+            Assert.Equal("true", login.Text("/jalnofen/result"));
+            Assert.Equal("4", login.Text("/jalnofen/data/login_data/usertype"));
+            string strToken = login.Text("/jalnofen/data/login_data/token");
+
+            XmlDocument details = Service.Call("KAuth", "GET_LOGIN_DETAILS", "<jalnofen><parameters><strtoken>" + strToken + "</strtoken></parameters></jalnofen>");
+            Assert.Equal("true", details.Text("/jalnofen/result"));
+            Assert.Equal("1", details.Text("//user_details/strIndividualIdentitiesCount"));
+            Assert.Equal(strEmail.ToLower(), details.Text("//individual_indentities//email"));
+
+            Assert.Equal("true", Service.Call("KAuth", "LOGOUT", "<jalnofen><strtoken>" + strToken + "</strtoken></jalnofen>").Text("/jalnofen/result"));
+            XmlDocument after = Service.Call("KAuth", "GET_LOGIN_DETAILS", "<jalnofen><parameters><strtoken>" + strToken + "</strtoken></parameters></jalnofen>");
+            Assert.Equal("false", after.Text("/jalnofen/result"));
+            Assert.Equal("Token is invalid", after.Text("/jalnofen/message"));
+        }
+
+        [Fact]
+        public void WrongPasswordIsRefusedAndThreeFailuresLockTheLogin()
+        {
+            string strEmail = TestData.NewEmail();
+            TestData.CreateIndividual(db, strEmail, "Passw0rd!", out string strKeysID);
+            for (int i = 0; i < 3; i++)
+            {
+                XmlDocument reply = Service.Call("KAuth", "LOGIN", LoginXml(strEmail, "wrong"));
+                Assert.Equal("false", reply.Text("/jalnofen/result"));
+            }
+            XmlDocument locked = Service.Call("KAuth", "LOGIN", LoginXml(strEmail, "Passw0rd!"));
+            Assert.Equal("false", locked.Text("/jalnofen/result"));
+            Assert.StartsWith("Your login is blocked", locked.Text("/jalnofen/message"));
+        }
+
+        [Fact]
+        public void CheckLoginIdTellsARegisteredLogin()
+        {
+            string strEmail = TestData.NewEmail();
+            TestData.CreateIndividual(db, strEmail, "Passw0rd!", out string strKeysID);
+            XmlDocument reply = Service.Call("KAuth", "CHECK_LOGIN_ID", "<parameters><loginid>" + strEmail + "</loginid></parameters>");
+            Assert.Equal("true", reply.Text("/jalnofen/result"));
+            Assert.Equal(ConfigReader.ConfigReader.fnReadWebConfigData("manager_url"), reply.Text("/jalnofen/data"));
+            XmlDocument unknown = Service.Call("kauth", "CHECK_LOGIN_ID", "<parameters><loginid>" + TestData.NewEmail() + "</loginid></parameters>");
+            Assert.Equal("false", unknown.Text("/jalnofen/result"));
+            Assert.Equal("This login ID is not registered with Quatefen", unknown.Text("/jalnofen/message"));
+        }
+
+        [Fact]
+        public void LoginWithOtpAcceptsTheCodeSentBySms()
+        {
+            string strEmail = TestData.NewEmail();
+            TestData.CreateIndividual(db, strEmail, "Passw0rd!", out string strKeysID);
+            string strPhone = "447700902" + strEmail.Substring(3, 3).GetHashCode().ToString().Substring(1, 3);
+            PairPhone(strEmail, strPhone);
+
+            XmlDocument check = Service.Call("KAuth", "CHECK_LOGIN_ID_WITH_2FA", "<parameters><loginid>" + strEmail + "</loginid></parameters>");
+            Assert.Equal("true", check.Text("//twofactor"));
+            Assert.Equal("true", Service.Call("KAuth", "SEND_OTP_ON_MOBILE_FOR_LOGIN", "<jalnofen><loginid>" + strEmail + "</loginid></jalnofen>").Text("/jalnofen/result"));
+            string strXml = "<jalnofen><loginid>" + strEmail + "</loginid><OTP>" + E(LastCode(strPhone)) + "</OTP><password>" + E("Passw0rd!") + "</password></jalnofen>";
+            XmlDocument login = Service.Call("KAuth", "LOGIN_WITH_OTP", strXml);
+            Assert.Equal("true", login.Text("/jalnofen/result"));
+            Assert.NotEmpty(login.Text("/jalnofen/data/login_data/token"));
+            // The code is used up.
+            Assert.Equal("false", Service.Call("KAuth", "LOGIN_WITH_OTP", strXml).Text("/jalnofen/result"));
+        }
+    }
+}
