@@ -272,6 +272,8 @@ namespace JALNOFENAuth
                             strReturn = KHelper.fnGenerateReturnXML("jalnofen", 
                                 "false", "Domain name not found", 
                                 KReturnCodes.JALNOFEN_ERROR_DOMAIN_DOES_NOT_EXISTS_OR_INVALID);
+                            // The batch stops here, and the finally block rolls it back.
+                            break;
                         }
                         KSupportFunctions.fnWriteToAuditTrial(lUserid, 
                             "Domain status for domain: " + strName + " has been set to status=" + strStatus +
@@ -280,10 +282,13 @@ namespace JALNOFENAuth
                     }
                     // Setting the transaction to null after commit or rollback stops the finally
                     // block from rolling it back a second time.
-                    oMySQLTransaction.Commit();
-                    oMySQLTransaction = null;
-                    strReturn = KHelper.fnGenerateReturnXML("jalnofen", "true", "ok",
-                        KReturnCodes.JALNOFEN_SUCCESS);
+                    if (strReturn == "")
+                    {
+                        oMySQLTransaction.Commit();
+                        oMySQLTransaction = null;
+                        strReturn = KHelper.fnGenerateReturnXML("jalnofen", "true", "ok",
+                            KReturnCodes.JALNOFEN_SUCCESS);
+                    }
                 }
                 else
                 {

@@ -661,7 +661,7 @@ namespace LordaVel
                                             DateTime onedt;
                                             if (DateTime.TryParse(objSqlDataReader[iColCount].ToString(), out onedt))
                                             {
-                                                objParameterGenerator.fnAddParameter(colName, onedt.ToString("yyyy-MM-dd hh:mm:ss"), true);
+                                                objParameterGenerator.fnAddParameter(colName, onedt.ToString("yyyy-MM-dd HH:mm:ss"), true);
                                             }
                                             else
                                             {

@@ -311,8 +311,8 @@ namespace LordaVel
                             aws_pass = recordSet1["password"].ToString();
                             aws_region_un_enc = "EUWest1";
                             aws_bucket_un_enc = "quatefeneu";
-                            strModified = DateTime.UtcNow.ToString("yyyy-MM-dd hh:mm:ss");
-                            strCreated = DateTime.UtcNow.ToString("yyyy-MM-dd hh:mm:ss");
+                            strModified = DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss");
+                            strCreated = DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss");
                         }
                         if (recordSet1 != null)
                         {
@@ -380,7 +380,7 @@ namespace LordaVel
                                         DateTime dt;
                                         if (DateTime.TryParse(recordSet1.GetValue(nCounter).ToString(), out dt))
                                         {
-                                            strOutputXML = strOutputXML + "<" + recordSet1.GetName(nCounter) + ">" + dt.ToString("yyyy-MM-dd hh:mm:ss") + "</" + recordSet1.GetName(nCounter) + ">";
+                                            strOutputXML = strOutputXML + "<" + recordSet1.GetName(nCounter) + ">" + dt.ToString("yyyy-MM-dd HH:mm:ss") + "</" + recordSet1.GetName(nCounter) + ">";
                                         }
                                         else
                                         {
@@ -435,8 +435,8 @@ namespace LordaVel
                             strOutputXML = strOutputXML + "<total_space>10</total_space>";
                             strOutputXML = strOutputXML + "<region>EUWest1</region>";
                             strOutputXML = strOutputXML + "<bucket>quatefeneu</bucket>";
-                            strOutputXML = strOutputXML + "<created>" + DateTime.UtcNow.ToString("yyyy-MM-dd hh:mm:ss") + "</created>";
-                            strOutputXML = strOutputXML + "<modified>" + DateTime.UtcNow.ToString("yyyy-MM-dd hh:mm:ss") + "</modified>";
+                            strOutputXML = strOutputXML + "<created>" + DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss") + "</created>";
+                            strOutputXML = strOutputXML + "<modified>" + DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss") + "</modified>";
                             strOutputXML = strOutputXML + "<mode>cloud</mode>";
                             strOutputXML = strOutputXML + "<privategsskeyvalueref></privategsskeyvalueref>";
                             strOutputXML = strOutputXML + strCloudXML;
@@ -530,11 +530,11 @@ namespace LordaVel
                     DateTime dt;
                     if (DateTime.TryParse(recordSet["created"].ToString(), out dt))
                     {
-                        created = dt.ToString("yyyy-MM-dd hh:mm:ss");
+                        created = dt.ToString("yyyy-MM-dd HH:mm:ss");
                     }
                     if (DateTime.TryParse(recordSet["modified"].ToString(), out dt))
                     {
-                        modified = dt.ToString("yyyy-MM-dd hh:mm:ss");
+                        modified = dt.ToString("yyyy-MM-dd HH:mm:ss");
                     }
                     if (!string.IsNullOrEmpty(aws_loginid) && !string.IsNullOrEmpty(aws_pass) && !string.IsNullOrEmpty(aws_bucket) && !string.IsNullOrEmpty(aws_region))
                     {
