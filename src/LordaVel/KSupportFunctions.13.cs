@@ -346,15 +346,9 @@ namespace LordaVel
 
                         if (dr["temporary_data"] != null)
                         {
+                            // Kept as stored (encrypted with Constants.OTHER): the account link carries
+                            // it in that form, as the first registration mail does.
                             strRegistrationPassword = dr["temporary_data"].ToString();
-                            if (!string.IsNullOrEmpty(strRegistrationPassword))
-                            {
-                                string strDecriptedData = "";
-                                KSecure.SymmIOS.Decrypt(strRegistrationPassword, KSecure.Constants.OTHER, out strDecriptedData);
-
-                                if (!string.IsNullOrEmpty(strDecriptedData))
-                                    strRegistrationPassword = strDecriptedData;
-                            }
                         }
 
 
