@@ -1070,7 +1070,7 @@ namespace LordaVel
                             string strActual = pairs.strOldFileName;
                             if (File.Exists(strBackup) && File.Exists(strActual))
                             {
-                                File.Replace(strActual, strBackup, strBackup);
+                                File.Replace(strBackup, strActual, null);
                             }
                         }
                     }
@@ -1201,7 +1201,7 @@ namespace LordaVel
                             string strActual = pairs.strOldFileName;
                             if (File.Exists(strBackup) && File.Exists(strActual))
                             {
-                                File.Replace(strActual, strBackup, strBackup);
+                                File.Replace(strBackup, strActual, null);
                             }
                         }
                     }
@@ -1347,7 +1347,7 @@ namespace LordaVel
                             string strActual = pairs.strOldFileName;
                             if (File.Exists(strBackup) && File.Exists(strActual))
                             {
-                                File.Replace(strActual, strBackup, strBackup);
+                                File.Replace(strBackup, strActual, null);
                             }
                         }
                     }
