@@ -1,5 +1,8 @@
 using System;
+using System.Configuration;
 using System.IO;
+using System.Reflection;
+using System.Web.Configuration;
 using MySql.Data.MySqlClient;
 using Xunit;
 
@@ -22,6 +25,7 @@ namespace LordaVel.Tests
 
         public DbFixture()
         {
+            KeepTheTestConfiguration();
             foreach (string strKey in new[] { "individualfolder", "corporateadminfolder", "keysbasefolder", "smsfolder", "logfolder" })
             {
                 Directory.CreateDirectory(ConfigReader.ConfigReader.fnReadWebConfigData(strKey));
@@ -30,6 +34,20 @@ namespace LordaVel.Tests
             Connection = KSupportFunctions.fnMySqlConnection(ConfigReader.ConfigReader.fnReadConnectionString("quatefendb"));
             Connection.Open();
             Clean();
+        }
+
+        /// <summary>
+        /// Under Mono, the first SOAP call of a process (the hybrid proxy's) makes System.Web put
+        /// its own configuration system in place, which outside a web site does not read this
+        /// test assembly's config. Letting that happen now and putting the original back keeps the
+        /// settings readable for the rest of the run; the web host is not affected.
+        /// </summary>
+        private static void KeepTheTestConfiguration()
+        {
+            FieldInfo field = typeof(ConfigurationManager).GetField("configSystem", BindingFlags.Static | BindingFlags.NonPublic);
+            object original = field.GetValue(null);
+            typeof(WebConfigurationManager).GetMethod("Init", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, null);
+            field.SetValue(null, original);
         }
 
         public void Exec(string strSql)

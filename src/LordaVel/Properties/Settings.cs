@@ -1,12 +1,16 @@
+using System.Configuration;
+
 namespace LordaVel.Properties
 {
     /// <summary>
-    /// The library's application settings, read from the host's applicationSettings section.
+    /// The library's application settings, read from the host's applicationSettings section
+    /// (LordaVel.Properties.Settings). The section is read directly rather than through
+    /// ApplicationSettingsBase, whose settings provider under Mono replaces the configuration
+    /// that the rest of the library reads.
     /// </summary>
-    [global::System.Runtime.CompilerServices.CompilerGeneratedAttribute()]
-    internal sealed partial class Settings : global::System.Configuration.ApplicationSettingsBase
+    internal sealed class Settings
     {
-        private static Settings defaultInstance = ((Settings)(global::System.Configuration.ApplicationSettingsBase.Synchronized(new Settings())));
+        private static readonly Settings defaultInstance = new Settings();
 
         public static Settings Default
         {
@@ -16,14 +20,13 @@ namespace LordaVel.Properties
             }
         }
 
-        [global::System.Configuration.ApplicationScopedSettingAttribute()]
-        [global::System.Configuration.SpecialSettingAttribute(global::System.Configuration.SpecialSetting.WebServiceUrl)]
-        [global::System.Configuration.DefaultSettingValueAttribute("http://127.0.0.1:8090/HybridTools.asmx")]
         public string LordaVel_Hybrid_HybridTools
         {
             get
             {
-                return ((string)(this["LordaVel_Hybrid_HybridTools"]));
+                ClientSettingsSection section = ConfigurationManager.GetSection("applicationSettings/LordaVel.Properties.Settings") as ClientSettingsSection;
+                SettingElement setting = section == null ? null : section.Settings.Get("LordaVel_Hybrid_HybridTools");
+                return setting == null ? "http://127.0.0.1:8080/stubs/HybridTools/HybridTools.asmx" : setting.Value.ValueXml.InnerText;
             }
         }
     }

@@ -1,0 +1,82 @@
+using System;
+using System.IO;
+using KSecure;
+using MySql.Data.MySqlClient;
+using Xunit;
+using static LordaVel.Tests.TwoFactorTests;
+
+namespace LordaVel.Tests
+{
+    /// <summary>
+    /// Accounts made hybrid in the database, pointing at the hybrid server stand-in.
+    /// </summary>
+    [Collection("db")]
+    public class HybridTests
+    {
+        private const string strStandIn = "http://127.0.0.1:8080/stubs/HybridTools/HybridTools.asmx";
+        private const string strHybridKeys = "/tmp/lordavel/hybrid/individual/";
+        private readonly DbFixture db;
+
+        public HybridTests(DbFixture fixture)
+        {
+            db = fixture;
+        }
+
+        private long LicensedCorporate(bool bHybrid, out string strDomain, out string strAdminEmail, out string strLicenseID)
+        {
+            strDomain = "hyb" + Guid.NewGuid().ToString("N").Substring(0, 8) + ".example";
+            long nID = Corporate.Create(db, strDomain, "AdminPass1", out strAdminEmail, out string strAdminKey);
+            db.Exec("INSERT INTO corp_license (user_master_id, license_type, status, start_date, days, users) VALUES (" + nID + ", 3, 0, UTC_TIMESTAMP, 365, 5)");
+            strLicenseID = Convert.ToString(db.Scalar("SELECT LAST_INSERT_ID()"));
+            if (bHybrid)
+            {
+                db.Exec("UPDATE user_master SET ishybrid=true WHERE user_master_id=" + nID);
+                db.Exec("INSERT INTO onsite_configuration (user_master_id, hybrid_point_url, service_point_url, manager_url, gms_point_url) VALUES (" + nID + ", '" + strStandIn + "', '', 'http://127.0.0.1:8080/manager/', '')");
+            }
+            return nID;
+        }
+
+        private string AddUser(long nID, string strDomain, string strAdminEmail, string strLicenseID, string strEmail, string strPassword)
+        {
+            Assert.True(KSupportFunctions.fnDomainEmail_Insert(db.Connection, strAdminEmail, "AdminPass1", strDomain, strEmail, false, "", strLicenseID, nID.ToString(), out string strRef, "DEFAULT GROUP", true, E(strPassword)));
+            return Convert.ToString(db.Scalar("SELECT decryptionkey FROM keysdata WHERE email='" + strEmail + "'"));
+        }
+
+        private static bool Opens(string strFolder, string strFile, string strPassword)
+        {
+            return Symm.Decrypt(File.ReadAllText(strFolder + strFile), strPassword, out string strKey) && strKey.StartsWith("<RSAKeyValue>");
+        }
+
+        [Fact]
+        public void HybridKeyLivesOnTheServerAndItsOwnerLogsInAndChangesPassword()
+        {
+            long nID = LicensedCorporate(true, out string strDomain, out string strAdminEmail, out string strLicenseID);
+            string strEmail = "ann@" + strDomain;
+            string strDec = AddUser(nID, strDomain, strAdminEmail, strLicenseID, strEmail, "HybPass1");
+            Assert.StartsWith(Constants.PRIVATEKEYSIGNATURE_START, File.ReadAllText("/tmp/lordavel/individual/" + strDec));
+            Assert.True(Opens(strHybridKeys, strDec, "HybPass1"));
+
+            Assert.Contains("<result>true</result>", KSupportFunctions.LOGIN(strEmail, "HybPass1"));
+            Assert.Contains("<result>false</result>", KSupportFunctions.LOGIN(strEmail, "Wrong1"));
+
+            long nUserID = Convert.ToInt64(db.Scalar("SELECT user_master_id FROM user_master WHERE loginid='" + strEmail + "'"));
+            MySqlTransaction transaction = db.Connection.BeginTransaction();
+            Assert.True(KMaintenance.fnReplacePasswordOnTheKeys(ref transaction, db.Connection, "HybPass1", "HybPass2", nUserID, 4));
+            Assert.True(Opens(strHybridKeys, strDec, "HybPass2"));
+            Assert.Contains("<result>true</result>", KSupportFunctions.LOGIN(strEmail, "HybPass2"));
+        }
+
+        [Fact]
+        public void LocalKeyMovesToTheHybridServer()
+        {
+            long nID = LicensedCorporate(false, out string strDomain, out string strAdminEmail, out string strLicenseID);
+            string strDec = AddUser(nID, strDomain, strAdminEmail, strLicenseID, "bob@" + strDomain, "LocPass1");
+            Assert.True(Opens("/tmp/lordavel/individual/", strDec, "LocPass1"));
+            long nKeysID = Convert.ToInt64(db.Scalar("SELECT keys_id FROM keysdata WHERE email='bob@" + strDomain + "'"));
+
+            Assert.True(KSupportFunctions.fnMoveKeysToHybridServer(nKeysID, strStandIn, db.Connection, out string strError), strError);
+            Assert.True(Opens(strHybridKeys, strDec, "LocPass1"));
+            Assert.StartsWith(Constants.PRIVATEKEYSIGNATURE_START, File.ReadAllText("/tmp/lordavel/individual/" + strDec));
+        }
+    }
+}
