@@ -4,9 +4,8 @@ namespace LordaVel.Properties
 {
     /// <summary>
     /// The library's application settings, read from the host's applicationSettings section
-    /// (LordaVel.Properties.Settings). The section is read directly rather than through
-    /// ApplicationSettingsBase, whose settings provider under Mono replaces the configuration
-    /// that the rest of the library reads.
+    /// (LordaVel.Properties.Settings), with a default that points at this machine. The section is
+    /// read directly, the same way in a web site and in any other host.
     /// </summary>
     internal sealed class Settings
     {
