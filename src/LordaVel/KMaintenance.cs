@@ -170,7 +170,7 @@ namespace LordaVel
 
                                     pairs.strOldFileName = strIndividualsFolder + strDecryptionKey;
                                     pairs.strNewFileName = strTempFileName;
-                                    pairs.strKeysID = strKeysID;
+                                    pairs.strKeysID = strKeysIDMatch;
                                     lisFiles.Add(pairs);
 
                                 }

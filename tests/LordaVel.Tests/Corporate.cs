@@ -29,5 +29,17 @@ namespace LordaVel.Tests
             KSecure.Symm.Decrypt(KSupportFunctions.fnReadKeyFileData("/tmp/lordavel/individual/", strDec), strAdminPassword, out strAdminPrivateKey);
             return nID;
         }
+
+        /// <summary>
+        /// A corporate account on a new domain with a paid licence of nSeats seats.
+        /// </summary>
+        public static long CreateLicensed(DbFixture db, int nSeats, out string strDomain, out string strAdminEmail, out string strLicenseID)
+        {
+            strDomain = "corp" + Guid.NewGuid().ToString("N").Substring(0, 8) + ".example";
+            long nID = Create(db, strDomain, "AdminPass1", out strAdminEmail, out string strAdminKey);
+            db.Exec("INSERT INTO corp_license (user_master_id, license_type, status, start_date, days, users) VALUES (" + nID + ", 3, 0, UTC_TIMESTAMP, 365, " + nSeats + ")");
+            strLicenseID = Convert.ToString(db.Scalar("SELECT LAST_INSERT_ID()"));
+            return nID;
+        }
     }
 }

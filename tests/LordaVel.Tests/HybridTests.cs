@@ -24,10 +24,7 @@ namespace LordaVel.Tests
 
         private long LicensedCorporate(bool bHybrid, out string strDomain, out string strAdminEmail, out string strLicenseID)
         {
-            strDomain = "hyb" + Guid.NewGuid().ToString("N").Substring(0, 8) + ".example";
-            long nID = Corporate.Create(db, strDomain, "AdminPass1", out strAdminEmail, out string strAdminKey);
-            db.Exec("INSERT INTO corp_license (user_master_id, license_type, status, start_date, days, users) VALUES (" + nID + ", 3, 0, UTC_TIMESTAMP, 365, 5)");
-            strLicenseID = Convert.ToString(db.Scalar("SELECT LAST_INSERT_ID()"));
+            long nID = Corporate.CreateLicensed(db, 5, out strDomain, out strAdminEmail, out strLicenseID);
             if (bHybrid)
             {
                 db.Exec("UPDATE user_master SET ishybrid=true WHERE user_master_id=" + nID);

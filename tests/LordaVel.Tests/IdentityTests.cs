@@ -17,19 +17,10 @@ namespace LordaVel.Tests
             db = fixture;
         }
 
-        private long LicensedCorporate(int nSeats, out string strDomain, out string strAdminEmail, out string strLicenseID)
-        {
-            strDomain = "corp" + Guid.NewGuid().ToString("N").Substring(0, 8) + ".example";
-            long nID = Corporate.Create(db, strDomain, "AdminPass1", out strAdminEmail, out string strAdminKey);
-            db.Exec("INSERT INTO corp_license (user_master_id, license_type, status, start_date, days, users) VALUES (" + nID + ", 3, 0, UTC_TIMESTAMP, 365, " + nSeats + ")");
-            strLicenseID = Convert.ToString(db.Scalar("SELECT LAST_INSERT_ID()"));
-            return nID;
-        }
-
         [Fact]
         public void IdentityAddedToALicensedDomainGetsKeysAnAdminCopyAndItsInvitation()
         {
-            long nID = LicensedCorporate(5, out string strDomain, out string strAdminEmail, out string strLicenseID);
+            long nID = Corporate.CreateLicensed(db, 5, out string strDomain, out string strAdminEmail, out string strLicenseID);
             string strEmail = "jane@" + strDomain;
             var reply = new XmlDocument();
             reply.LoadXml(KSupportFunctions.fnAddDomainIdentity(strDomain, strEmail, db.Connection, "admin@" + strDomain, "AdminPass1", "false", "", strLicenseID, nID, ""));
@@ -50,7 +41,7 @@ namespace LordaVel.Tests
         [Fact]
         public void ConnectorAddsAndRemovesIdentitiesWithinTheSeats()
         {
-            long nID = LicensedCorporate(1, out string strDomain, out string strAdminEmail, out string strLicenseID);
+            long nID = Corporate.CreateLicensed(db, 1, out string strDomain, out string strAdminEmail, out string strLicenseID);
             string strAdmin = "admin@" + strDomain;
             string strFirst = KSupportFunctions.fnAddDomainIdentityForLDAPConnector(db.Connection, "ann@" + strDomain, "DEFAULT GROUP", nID.ToString(), E("AnnPass1"), strAdmin, true);
             Assert.Contains(KReturnCodes.strJALNOFEN_CONNECTOR_SUCCESS, strFirst);
@@ -74,7 +65,7 @@ namespace LordaVel.Tests
         [Fact]
         public void RollbackUndoesAnInvitation()
         {
-            LicensedCorporate(1, out string strDomain, out string strAdminEmail, out string strLicenseID);
+            Corporate.CreateLicensed(db, 1, out string strDomain, out string strAdminEmail, out string strLicenseID);
             string strEmail = "guest@" + strDomain;
             var transactions = new Transactions(db.Connection);
             Assert.True(KSupportFunctions.fnGenerateInvite(strEmail, "admin@" + strDomain, "-1", db.Connection, transactions, "REF" + Guid.NewGuid().ToString("N"), 0));

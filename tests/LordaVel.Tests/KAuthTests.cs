@@ -87,5 +87,45 @@ namespace LordaVel.Tests
             // The code is used up.
             Assert.Equal("false", Service.Call("KAuth", "LOGIN_WITH_OTP", strXml).Text("/jalnofen/result"));
         }
+
+        [Fact]
+        public void ServiceAccountSwitchesToItsCorporateAdministration()
+        {
+            long nID = Corporate.CreateLicensed(db, 5, out string strDomain, out string strAdminEmail, out string strLicenseID);
+            string strEmail = "ops@" + strDomain;
+            Assert.True(KSupportFunctions.fnDomainEmail_Insert(db.Connection, strAdminEmail, "AdminPass1", strDomain, strEmail, false, "", strLicenseID, nID.ToString(), out string strRef, "DEFAULT GROUP", true, E("OpsPass1")));
+            db.Exec("INSERT INTO service_accounts (keys_id, user_master_id, rights_allow_manage_identity) SELECT keys_id, " + nID + ", true FROM keysdata WHERE email='" + strEmail + "'");
+
+            XmlDocument login = Service.Call("KAuth", "LOGIN", LoginXml(strEmail, "OpsPass1"));
+            var flags = new JALNOFENAuth.Attributes(System.Convert.ToInt32(login.Text("//AttributeFlags")));
+            Assert.Equal((int)JALNOFENAuth.Attributes.ATTRIBUTES.ROLE_SWITCH_ALLOWED, flags.AttributeValue & (int)JALNOFENAuth.Attributes.ATTRIBUTES.ROLE_SWITCH_ALLOWED);
+
+            XmlDocument admin = Service.Call("KAuth", "LOGIN_TO_CORPORATEADMIN", LoginXml(strEmail, "OpsPass1"));
+            Assert.Equal("3", admin.Text("//usertype"));
+            int nFlags = System.Convert.ToInt32(admin.Text("//AttributeFlags"));
+            Assert.NotEqual(0, nFlags & (int)JALNOFENAuth.Attributes.ATTRIBUTES.CORPORATE_ADMIN_LOGIN);
+            Assert.NotEqual(0, nFlags & (int)JALNOFENAuth.Attributes.ATTRIBUTES.ADMINISTERIDENTITY_FLAG);
+            Assert.Equal(0, nFlags & (int)JALNOFENAuth.Attributes.ATTRIBUTES.ROLE_SWITCH_ALLOWED);
+            Assert.Equal(nID, KSupportFunctions.fnCheckTokenValidity(admin.Text("//token"), db.Connection));
+        }
+
+        [Fact]
+        public void LoginToRoleOpensTheRoleAccountWithoutItsPassword()
+        {
+            string strEmail = TestData.NewEmail();
+            long nUserID = TestData.CreateIndividual(db, strEmail, "Passw0rd!", out string strKeysID);
+            string strRole = TestData.NewEmail();
+            long nRoleID = TestData.CreateIndividual(db, strRole, "RolePass1", out string strRoleKeysID);
+            string strToken = Service.Call("KAuth", "LOGIN", LoginXml(strEmail, "Passw0rd!")).Text("//token");
+
+            XmlDocument none = Service.Call("KAuth", "LOGIN_TO_ROLE", "<jalnofen><token>" + strToken + "</token></jalnofen>");
+            Assert.Equal("No role defined for user", none.Text("/jalnofen/message"));
+
+            db.Exec("UPDATE user_master SET role_access_id=" + nRoleID + " WHERE user_master_id=" + nUserID);
+            XmlDocument role = Service.Call("KAuth", "LOGIN_TO_ROLE", "<jalnofen><token>" + strToken + "</token></jalnofen>");
+            Assert.Equal("true", role.Text("/jalnofen/result"));
+            Assert.Equal(nRoleID, KSupportFunctions.fnCheckTokenValidity(role.Text("//token"), db.Connection));
+            Assert.Equal((int)(JALNOFENAuth.Attributes.ATTRIBUTES.AUTHORISED | JALNOFENAuth.Attributes.ATTRIBUTES.REGISTERED), System.Convert.ToInt32(role.Text("//AttributeFlags")));
+        }
     }
 }

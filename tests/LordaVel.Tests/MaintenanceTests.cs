@@ -77,5 +77,21 @@ namespace LordaVel.Tests
             Assert.True(KMaintenance.fnResetPasswordWithAnswerBackup(strFile, "Pass3", "oak school", "LEEDS", "ford", out strError));
             Assert.True(Opens(strFile, "Pass3"));
         }
+
+        [Fact]
+        public void CorporateAdministratorResetsAnIdentitysKeyThroughItsGxk()
+        {
+            long nID = Corporate.CreateLicensed(db, 5, out string strDomain, out string strAdminEmail, out string strLicenseID);
+            string strEmail = "ann@" + strDomain;
+            Assert.True(KSupportFunctions.fnDomainEmail_Insert(db.Connection, strAdminEmail, "AdminPass1", strDomain, strEmail, false, "", strLicenseID, nID.ToString(), out string strRef, "DEFAULT GROUP", true, TwoFactorTests.E("AnnPass1")));
+            string strKeysID = Convert.ToString(db.Scalar("SELECT keys_id FROM keysdata WHERE email='" + strEmail + "'"));
+
+            string strError = "";
+            Assert.True(KMaintenance.fnResetKeysForDomainIdentities(nID, db.Connection, "AdminPass1", strAdminEmail, strKeysID, "Reset1", out var lstFiles, ref strError), strError);
+            Assert.Single(lstFiles);
+            Assert.Equal(strKeysID, lstFiles[0].strKeysID);
+            Assert.True(Symm.Decrypt(System.IO.File.ReadAllText(lstFiles[0].strNewFileName), "Reset1", out string strKey) && strKey.StartsWith("<RSAKeyValue>"));
+            Assert.False(KMaintenance.fnResetKeysForDomainIdentities(nID, db.Connection, "NotTheAdmins", strAdminEmail, strKeysID, "Reset1", out lstFiles, ref strError));
+        }
     }
 }
