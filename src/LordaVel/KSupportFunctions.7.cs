@@ -10,8 +10,8 @@ namespace LordaVel
 		/// <summary>
 		/// Re-protects the domain keys of a user master with strPasswordPlain, in two phases. First
 		/// it handles keys flagged generated_new_admin_key through the transaction, then the S/MIME
-		/// records marked admin_needs_to_secure_key for every non-deleted domain key. rv is
-		/// returned as initialised unless the catch block assigns it.
+		/// records marked admin_needs_to_secure_key for every non-deleted domain key. Returns true
+		/// when flagged keys were found and the user was marked to back up keys.
 		/// </summary>
 		static bool fnCheckKeysForRecuparation(
 			long nUserMasterID,
@@ -150,6 +150,7 @@ namespace LordaVel
 					cmd.ExecuteNonQuery();
 
 					if (myTrans != null) { myTrans.Commit(); myTrans = null; }
+					rv = true;
 				}
 			}
 			catch (Exception ex)
