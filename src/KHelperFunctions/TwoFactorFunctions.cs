@@ -36,7 +36,7 @@ namespace KHelperFunctions
         /// </summary>
         public static string GenerateKey()
         {
-            byte[] key = fnRandomBytes(20);
+            byte[] key = global::KSecure.KCipher.fnRandom(20);
             StringBuilder sb = new StringBuilder();
             for (int nBit = 0; nBit < key.Length * 8; nBit += 5)
             {
@@ -197,7 +197,7 @@ namespace KHelperFunctions
             strError = "";
             try
             {
-                string strOTP = (BitConverter.ToUInt32(fnRandomBytes(4), 0) % 1000000).ToString("D6");
+                string strOTP = (BitConverter.ToUInt32(global::KSecure.KCipher.fnRandom(4), 0) % 1000000).ToString("D6");
                 XmlDocument doc = fnLoad(strFolder, strLoginID);
                 XmlElement pending = fnChild(doc, "pending");
                 pending.SetAttribute("purpose", strPurpose);
@@ -294,13 +294,6 @@ namespace KHelperFunctions
                 doc.DocumentElement.AppendChild(child);
             }
             return child;
-        }
-
-        private static byte[] fnRandomBytes(int nLength)
-        {
-            byte[] data = new byte[nLength];
-            using (RandomNumberGenerator rng = RandomNumberGenerator.Create()) { rng.GetBytes(data); }
-            return data;
         }
     }
 }

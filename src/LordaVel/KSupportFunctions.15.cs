@@ -240,7 +240,6 @@ namespace LordaVel
         /// </summary>
         internal static string fnReadKeyFileData(string strFolder, string strFileName, bool bGXK = false, string strIdentityEmail = null, string strIdentityPrivateKey = null, string strIdentityPassword = null)
         {
-            string strPath = Path.Combine(strFolder, strFileName);
             if (bGXK)
             {
                 string strGXKPath = Path.Combine(strFolder, Path.GetFileNameWithoutExtension(strFileName) + ".gxk");
@@ -255,7 +254,7 @@ namespace LordaVel
                     return strPayload == "" ? "" : Symm.Encrypt(strPayload, strIdentityPassword);
                 }
             }
-            return File.Exists(strPath) ? File.ReadAllText(strPath) : "";
+            return KeyManager.KeyHandler.fnReadPrivateKeyFromStore(strFolder, strFileName);
         }
 
         /// <summary>
