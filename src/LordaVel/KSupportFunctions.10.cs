@@ -545,6 +545,7 @@ namespace LordaVel
 									allow_user_to_add_personal_identity_to_corporate_account = Convert.ToBoolean(reader["allow_user_to_add_personal_identity_to_corporate_account"].ToString());
 									store_email_to_gss_folder = Convert.ToBoolean(reader["store_email_to_gss_folder"].ToString());
 									gss_mail_folder_policy = reader["gss_mail_folder_policy"].ToString();
+									gss_mail_folder_policy_id = Math.Max(0, Array.IndexOf(new[] { "NOTSET", "CLEAROLDERTHAN_7", "CLEAROLDERTHAN_30", "CLEARBASEDONSIZE_1", "CLEARBASEDONSIZE_5" }, gss_mail_folder_policy));
 									force_encryption_in_outlook = Convert.ToBoolean(reader["force_encryption_in_outlook"].ToString());
 									allow_auto_update_on_windows = Convert.ToBoolean(reader["allow_auto_update_on_windows"].ToString());
 									show_send_secure_confirmation = Convert.ToBoolean(reader["show_send_secure_confirmation"].ToString());
@@ -951,9 +952,9 @@ namespace LordaVel
 									{
 										// Cleanup policies are ranked from NOTSET at 0 up to
 										// CLEARBASEDONSIZE_5 at 4, and the highest rank seen wins.
-										// An unknown string ranks 0. The rank starts at 0, is
-										// raised only by later groups, and the policy text is then
-										// rewritten from that rank.
+										// An unknown string ranks 0. The rank starts at the first
+										// group's policy, is raised by later groups, and the policy
+										// text is then rewritten from that rank.
 										int gss_mail_folder_policy_id_temp = 0;
 										string temp = reader["gss_mail_folder_policy"].ToString();
 

@@ -3,6 +3,7 @@ using System.IO;
 using KSecure;
 using MySql.Data.MySqlClient;
 using Xunit;
+using static LordaVel.Tests.KAuthTests;
 using static LordaVel.Tests.TwoFactorTests;
 
 namespace LordaVel.Tests
@@ -53,14 +54,14 @@ namespace LordaVel.Tests
             Assert.StartsWith(Constants.PRIVATEKEYSIGNATURE_START, File.ReadAllText("/tmp/lordavel/individual/" + strDec));
             Assert.True(Opens(strHybridKeys, strDec, "HybPass1"));
 
-            Assert.Contains("<result>true</result>", KSupportFunctions.LOGIN(strEmail, "HybPass1"));
-            Assert.Contains("<result>false</result>", KSupportFunctions.LOGIN(strEmail, "Wrong1"));
+            Assert.Equal("true", Service.Call("KAuth", "LOGIN", LoginXml(strEmail, "HybPass1")).Text("/jalnofen/result"));
+            Assert.Equal("false", Service.Call("KAuth", "LOGIN", LoginXml(strEmail, "Wrong1")).Text("/jalnofen/result"));
 
             long nUserID = Convert.ToInt64(db.Scalar("SELECT user_master_id FROM user_master WHERE loginid='" + strEmail + "'"));
             MySqlTransaction transaction = db.Connection.BeginTransaction();
             Assert.True(KMaintenance.fnReplacePasswordOnTheKeys(ref transaction, db.Connection, "HybPass1", "HybPass2", nUserID, 4));
             Assert.True(Opens(strHybridKeys, strDec, "HybPass2"));
-            Assert.Contains("<result>true</result>", KSupportFunctions.LOGIN(strEmail, "HybPass2"));
+            Assert.Equal("true", Service.Call("KAuth", "LOGIN", LoginXml(strEmail, "HybPass2")).Text("/jalnofen/result"));
         }
 
         [Fact]

@@ -85,5 +85,21 @@ namespace LordaVel.Tests
             config.LoadXml(KSupportFunctions.fnReadConfigurationDetails(strEmail, db.Connection));
             Assert.Equal("45", config.Text("//login_timeout_on_clients_in_mins"));
         }
+
+        [Fact]
+        public void GroupMergeKeepsTheHighestMailFolderPolicyInEitherOrder()
+        {
+            long nID = Corporate.CreateLicensed(db, 5, out string strDomain, out string strAdminEmail, out string strLicenseID);
+            string strEmail = "kim@" + strDomain;
+            Assert.True(KSupportFunctions.fnDomainEmail_Insert(db.Connection, strAdminEmail, "AdminPass1", strDomain, strEmail, false, "", strLicenseID, nID.ToString(), out string strRef, "Sales;Finance", true, E("KimPass1")));
+            db.Exec("INSERT INTO configurations (user_master_id, user_group, gss_mail_folder_policy) VALUES (" + nID + ", 'Sales', 'CLEARBASEDONSIZE_5'), (" + nID + ", 'Finance', 'NOTSET')");
+            foreach (string strGroups in new[] { "Sales;Finance", "Finance;Sales" })
+            {
+                db.Exec("UPDATE keysdata SET user_group='" + strGroups + "' WHERE email='" + strEmail + "'");
+                var config = new XmlDocument();
+                config.LoadXml(KSupportFunctions.fnReadConfigurationDetails(strEmail, db.Connection));
+                Assert.Equal("CLEARBASEDONSIZE_5", config.Text("//gss_mail_folder_policy"));
+            }
+        }
     }
 }

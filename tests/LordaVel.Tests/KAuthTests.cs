@@ -14,7 +14,7 @@ namespace LordaVel.Tests
             db = fixture;
         }
 
-        private static string LoginXml(string strLoginID, string strPassword)
+        internal static string LoginXml(string strLoginID, string strPassword)
         {
             return "<jalnofen><loginid>" + strLoginID + "</loginid><password>" + E(strPassword) + "</password></jalnofen>";
         }

@@ -1,15 +1,13 @@
-using System.Configuration;
-
 namespace LordaVel.Properties
 {
     /// <summary>
     /// The library's application settings, read from the host's applicationSettings section
-    /// (LordaVel.Properties.Settings), with a default that points at this machine. The section is
-    /// read directly, the same way in a web site and in any other host.
+    /// (LordaVel.Properties.Settings), with a default that points at this machine.
     /// </summary>
-    internal sealed class Settings
+    [global::System.Runtime.CompilerServices.CompilerGeneratedAttribute()]
+    internal sealed partial class Settings : global::System.Configuration.ApplicationSettingsBase
     {
-        private static readonly Settings defaultInstance = new Settings();
+        private static Settings defaultInstance = ((Settings)(global::System.Configuration.ApplicationSettingsBase.Synchronized(new Settings())));
 
         public static Settings Default
         {
@@ -19,13 +17,14 @@ namespace LordaVel.Properties
             }
         }
 
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Configuration.SpecialSettingAttribute(global::System.Configuration.SpecialSetting.WebServiceUrl)]
+        [global::System.Configuration.DefaultSettingValueAttribute("http://127.0.0.1:8080/stubs/HybridTools/HybridTools.asmx")]
         public string LordaVel_Hybrid_HybridTools
         {
             get
             {
-                ClientSettingsSection section = ConfigurationManager.GetSection("applicationSettings/LordaVel.Properties.Settings") as ClientSettingsSection;
-                SettingElement setting = section == null ? null : section.Settings.Get("LordaVel_Hybrid_HybridTools");
-                return setting == null ? "http://127.0.0.1:8080/stubs/HybridTools/HybridTools.asmx" : setting.Value.ValueXml.InnerText;
+                return ((string)(this["LordaVel_Hybrid_HybridTools"]));
             }
         }
     }
