@@ -51,7 +51,17 @@ namespace JALNOFENAuth
                         strReturnValue = remove_2fa_key(strXMLParameters);
                         break;
                     case "LOGIN":
-
+                        // A login with a paired device needs its one-time code too, as in LOGIN_WITH_OTP.
+                        xmlParameters.LoadXml(strXMLParameters);
+                        XmlNode loginIDNode = xmlParameters.SelectSingleNode("/jalnofen/loginid");
+                        if (loginIDNode != null && KHelperFunctions.TwoFactorFunctions.fnCheckIfTheLoginIDHas2FAEnabled(ConfigReader.ConfigReader.fnReadWebConfigData("individualfolder"), loginIDNode.InnerText.Trim())[0] == "True")
+                        {
+                            strReturnValue = fnValidateKey(strXMLParameters);
+                            if (!strReturnValue.ToLower().Contains("<result>true</result>"))
+                            {
+                                break;
+                            }
+                        }
                         strReturnValue = fnLogin(strXMLParameters);
                         break;
                     case "LOGIN_TO_ROLE":
@@ -1047,6 +1057,28 @@ namespace JALNOFENAuth
         }
 
         /// <summary>
+        /// True when the parameters' strtoken is a live token of the given login ID.
+        /// </summary>
+        private static bool fnIsTokenOfLoginID(XmlDocument xmlParameters, string strLoginID)
+        {
+            XmlNode tokenNode = xmlParameters.SelectSingleNode("/parameters/strtoken");
+            if (tokenNode == null)
+            {
+                return false;
+            }
+            MySqlConnection connection = KSupportFunctions.fnMySqlConnection(ConfigReader.ConfigReader.fnReadConnectionString("quatefendb"));
+            try
+            {
+                connection.Open();
+                return KSupportFunctions.fnGetLoginIDFromToken(tokenNode.InnerText, connection).Equals(strLoginID.Trim(), StringComparison.OrdinalIgnoreCase);
+            }
+            finally
+            {
+                connection.Close();
+            }
+        }
+
+        /// <summary>
         /// This method gets the user id from token here.
         /// </summary>
         /// <param name="strToken"></param>
@@ -1875,6 +1907,11 @@ namespace JALNOFENAuth
                 xmlParameters.LoadXml(strXMLParameters);
                 string strLoginID = xmlParameters.SelectSingleNode("/parameters/loginid").InnerText;
 
+                if (!fnIsTokenOfLoginID(xmlParameters, strLoginID))
+                {
+                    return KHelperFunctions.KHelper.fnGenerateReturnXML("jalnofen", "false", "Token is invalid", KReturnCodes.ERROR_TOKEN_NOT_VALID);
+                }
+
                 string generatedKey = KHelperFunctions.TwoFactorFunctions.GenerateKey();
 
                 string generatedKeyEncrypted = SymmIOS.Encrypt(generatedKey, KSecure.Constants.IOSEXCHANGE);
@@ -1969,6 +2006,11 @@ namespace JALNOFENAuth
                     strLoginID = xmlParameters.SelectSingleNode("/parameters/loginid").InnerText;
                 }
 
+                if (!fnIsTokenOfLoginID(xmlParameters, strLoginID))
+                {
+                    return KHelperFunctions.KHelper.fnGenerateReturnXML("jalnofen", "false", "Token is invalid", KReturnCodes.ERROR_TOKEN_NOT_VALID);
+                }
+
                 if (xmlParameters.SelectSingleNode("/parameters/deviceid") != null)
                 {
                     strDeviceID = xmlParameters.SelectSingleNode("/parameters/deviceid").InnerText;
@@ -2061,6 +2103,11 @@ namespace JALNOFENAuth
                     strLoginID = xmlParameters.SelectSingleNode("/parameters/loginid").InnerText;
                 }
 
+                if (!fnIsTokenOfLoginID(xmlParameters, strLoginID))
+                {
+                    return KHelperFunctions.KHelper.fnGenerateReturnXML("jalnofen", "false", "Token is invalid", KReturnCodes.ERROR_TOKEN_NOT_VALID);
+                }
+
                 if (xmlParameters.SelectSingleNode("/parameters/phone") != null)
                 {
                     strPhone = xmlParameters.SelectSingleNode("/parameters/phone").InnerText;
@@ -2110,6 +2157,11 @@ namespace JALNOFENAuth
                 if (xmlParameters.SelectSingleNode("/parameters/loginid") != null)
                 {
                     strLoginID = xmlParameters.SelectSingleNode("/parameters/loginid").InnerText;
+                }
+
+                if (!fnIsTokenOfLoginID(xmlParameters, strLoginID))
+                {
+                    return KHelperFunctions.KHelper.fnGenerateReturnXML("jalnofen", "false", "Token is invalid", KReturnCodes.ERROR_TOKEN_NOT_VALID);
                 }
 
                 if (xmlParameters.SelectSingleNode("/parameters/OTP") != null)

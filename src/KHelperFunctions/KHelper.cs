@@ -77,7 +77,7 @@ namespace KHelperFunctions
 
         public static string fnConvertToBase64(byte[] data)
         {
-            return Convert.ToBase64String(data);
+            return Convert.ToBase64String(data ?? new byte[0]);
         }
 
         public static string fnConvertFromBase64(string strBase64)

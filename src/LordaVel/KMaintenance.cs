@@ -673,7 +673,7 @@ namespace LordaVel
                     string strExchageKeyName = reader["keyfilename"].ToString();
 
                     string strEncryptionFile;
-                    strEncryptionFile = KSupportFunctions.fnReadKeyFileData(strIndividualsFolder, strExchageKeyName, false, null, null, null);
+                    strEncryptionFile = KSupportFunctions.fnReadKeyFileData(strAdminFolder, strExchageKeyName, false, null, null, null);
                     if (!string.IsNullOrEmpty(strEncryptionFile))
                     {
                         byte[] fileContents = Convert.FromBase64String(strEncryptionFile);
@@ -813,10 +813,6 @@ namespace LordaVel
 
                                 bSucceeded = false;
                             }
-                            else
-                            {
-                                bSucceeded = true;
-                            }
 
                         }
                     }
@@ -872,7 +868,8 @@ namespace LordaVel
                                         {
                                             try
                                             {
-                                                File.Delete(strDecryptionFileNameIOS);
+                                                File.Copy(strDecryptionFileNameIOS, strDecryptionFileNameIOS + ".BAK", true);
+                                                lisFiles.Add(new FILENAME_PAIRS { strOldFileName = strDecryptionFileNameIOS, strKeysID = keys_id });
                                             }
                                             catch (Exception)
                                             {
@@ -898,7 +895,8 @@ namespace LordaVel
                                             {
                                                 try
                                                 {
-                                                    File.Delete(strDecryptionFileNameIOSSense);
+                                                    File.Copy(strDecryptionFileNameIOSSense, strDecryptionFileNameIOSSense + ".BAK", true);
+                                                    lisFiles.Add(new FILENAME_PAIRS { strOldFileName = strDecryptionFileNameIOSSense, strKeysID = keys_id });
                                                 }
                                                 catch (Exception)
                                                 {
@@ -938,6 +936,20 @@ namespace LordaVel
                 {
                     reader.Close();
                     reader = null;
+                }
+
+                // The mobile copies were rewritten in place, each after a .BAK of it was made: when
+                // the change fails they are put back here. Otherwise each goes in the list as a pair
+                // without a new file, so the caller keeps or restores its .BAK with the keys.
+                if (!bSucceeded)
+                {
+                    foreach (FILENAME_PAIRS pairs in lisFiles)
+                    {
+                        if (File.Exists(pairs.strOldFileName + ".BAK") && File.Exists(pairs.strOldFileName))
+                        {
+                            File.Replace(pairs.strOldFileName + ".BAK", pairs.strOldFileName, null);
+                        }
+                    }
                 }
             }
             catch (Exception)
@@ -1001,7 +1013,8 @@ namespace LordaVel
                     }
                     else
                     {
-                        bSucceeded = false;
+                        // Such an account holds no identity keys: its password hash alone changes.
+                        bSucceeded = true;
                     }
 
                     if (bSucceeded)
@@ -1142,8 +1155,8 @@ namespace LordaVel
 
                                 string strDecryptionKey = Path.GetFileName(strActual);
 
-                                // Now lets also secure it
-                                if(!fnSecureKeys(strDecryptionKey, newPassword, bAllowQuatefenToManageIdenity, strQuestion1ID, strAnswer1, strQuestion2ID, strAnswer2, strQuestion3ID, strAnswer3))
+                                // Now lets also secure it (a key's pair, not that of a mobile copy)
+                                if(strTemporaryFile != "" && !fnSecureKeys(strDecryptionKey, newPassword, bAllowQuatefenToManageIdenity, strQuestion1ID, strAnswer1, strQuestion2ID, strAnswer2, strQuestion3ID, strAnswer3))
                                 {
                                     KHelper.fnCaptureExceptionToLogs("Maintenance", "Maintenance", "fnReplacePasswordOnTheKeysWithBackup", null, "Could not generate the secure keys for: " + strDecryptionKey);
                                 }
@@ -1279,7 +1292,8 @@ namespace LordaVel
                     }
                     else
                     {
-                        bSucceeded = false;
+                        // Such an account holds no identity keys: its password hash alone changes.
+                        bSucceeded = true;
                     }
 
                     if (bSucceeded)

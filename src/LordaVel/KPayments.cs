@@ -90,7 +90,7 @@ namespace LordaVel
 
                 if (loginUserMasterID != -1)
                 {
-                    if (iLoginUserType == 4)
+                    if (iLoginUserType == 4 && KAuth.fnGetUserMasterIDForOwnerFromKeysID(strKeysID, objMySqlConnection) == loginUserMasterID.ToString())
                     {
                         string strEmail = "";
                         strQuery = "SELECT email FROM keysdata WHERE keys_id='" + MySqlHelper.EscapeString(strKeysID) + "'";
@@ -350,16 +350,18 @@ namespace LordaVel
 
                     //Check transaction is completed.
                     string get_status = "";
-                    strQuery = "SELECT status FROM purchase_transactions WHERE item_txn_id='" + MySqlHelper.EscapeString(itemtxnid) + "'";
+                    decimal get_amount = 0;
+                    strQuery = "SELECT status, amount FROM purchase_transactions WHERE item_txn_id='" + MySqlHelper.EscapeString(itemtxnid) + "'";
                     objSqlCommand = new MySqlCommand(strQuery, objMySqlConnection);
                     objSqlDataReader = objSqlCommand.ExecuteReader();
                     if (objSqlDataReader.Read())
                     {
                         get_status = objSqlDataReader["status"].ToString();
+                        get_amount = Convert.ToDecimal(objSqlDataReader["amount"]);
                     }
                     if (objSqlDataReader != null) { objSqlDataReader.Close(); objSqlDataReader = null; }
 
-                    if (get_status.ToUpper() != "COMPLETED" && payment_status.ToUpper() == "COMPLETED")
+                    if (get_status.ToUpper() != "COMPLETED" && payment_status.ToUpper() == "COMPLETED" && fnIsPaidInFull(mc_gross, get_amount))
                     {
                         strQuery = "UPDATE purchase_transactions SET status='" + MySqlHelper.EscapeString((payment_status).ToUpper()) + "' WHERE item_txn_id='" + MySqlHelper.EscapeString(itemtxnid) + "'";
                         objSqlCommand = new MySqlCommand(strQuery, objMySqlConnection);
@@ -373,13 +375,15 @@ namespace LordaVel
                 else
                 {
                     string keysid = "";
+                    decimal get_amount = 0;
 
-                    strQuery = "SELECT keys_id FROM purchase_transactions WHERE item_txn_id='" + MySqlHelper.EscapeString(itemtxnid) + "'";
+                    strQuery = "SELECT keys_id, amount FROM purchase_transactions WHERE item_txn_id='" + MySqlHelper.EscapeString(itemtxnid) + "'";
                     objSqlCommand = new MySqlCommand(strQuery, objMySqlConnection);
                     objSqlDataReader = objSqlCommand.ExecuteReader();
                     if (objSqlDataReader.Read())
                     {
                         keysid = objSqlDataReader["keys_id"].ToString();
+                        get_amount = Convert.ToDecimal(objSqlDataReader["amount"]);
                     }
                     if (objSqlDataReader != null) { objSqlDataReader.Close(); objSqlDataReader = null; }
 
@@ -475,12 +479,12 @@ namespace LordaVel
                         objSqlCommand = new MySqlCommand(strQuery, objMySqlConnection);
                         objSqlCommand.ExecuteNonQuery();
 
-                        //update purchase_transaction
-                        strQuery = "UPDATE purchase_transactions SET status='" + MySqlHelper.EscapeString((payment_status).ToUpper()) + "', amount='" + MySqlHelper.EscapeString(mc_gross) + "', tax='" + MySqlHelper.EscapeString(tax) + "' WHERE item_txn_id='" + MySqlHelper.EscapeString(itemtxnid) + "'";
+                        //update purchase_transaction; the amount asked stays, so that the payment is measured against it
+                        strQuery = "UPDATE purchase_transactions SET status='" + MySqlHelper.EscapeString((payment_status).ToUpper()) + "', tax='" + MySqlHelper.EscapeString(tax) + "' WHERE item_txn_id='" + MySqlHelper.EscapeString(itemtxnid) + "'";
                         objSqlCommand = new MySqlCommand(strQuery, objMySqlConnection);
                         objSqlCommand.ExecuteNonQuery();
 
-                        if (payment_status.ToUpper() == "COMPLETED")
+                        if (payment_status.ToUpper() == "COMPLETED" && fnIsPaidInFull(mc_gross, get_amount))
                         {
                             activate_identity = true;
                         }
@@ -581,6 +585,15 @@ namespace LordaVel
         }
 
         #endregion
+
+        /// <summary>
+        /// True when the gross amount paid, in the notification's invariant number form, covers the amount asked.
+        /// </summary>
+        private static bool fnIsPaidInFull(string mc_gross, decimal amount)
+        {
+            decimal paid;
+            return decimal.TryParse(mc_gross, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out paid) && paid >= amount;
+        }
 
         #region FUNCTION_GET_TXN_LIST
 
@@ -750,9 +763,10 @@ namespace LordaVel
                 {
                     if (iLoginUserType == 4)
                     {
-                        strQuery = "UPDATE purchase_transactions SET address1=@address1, address2=@address2, city=@city, state=@state, country=@country, first_name=@first_name, last_name=@last_name, zip=@zip WHERE item_txn_id=@item_txn_id";
+                        strQuery = "UPDATE purchase_transactions SET address1=@address1, address2=@address2, city=@city, state=@state, country=@country, first_name=@first_name, last_name=@last_name, zip=@zip WHERE item_txn_id=@item_txn_id AND keys_id IN (SELECT keys_id FROM r_retail_users_keys WHERE user_master_id=@user_master_id)";
                         objSqlCommand = new MySqlCommand(strQuery, objMySqlConnection);
                         objSqlCommand.Parameters.Add("@item_txn_id", MySqlDbType.Int64).Value = Convert.ToInt64(item_number);
+                        objSqlCommand.Parameters.Add("@user_master_id", MySqlDbType.Int64).Value = loginUserMasterID;
                         objSqlCommand.Parameters.Add("@first_name", MySqlDbType.VarChar).Value = strFirstName;
                         objSqlCommand.Parameters.Add("@last_name", MySqlDbType.VarChar).Value = strLastName;
                         objSqlCommand.Parameters.Add("@address1", MySqlDbType.VarChar).Value = strAddress1;

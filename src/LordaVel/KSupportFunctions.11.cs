@@ -117,7 +117,7 @@ namespace LordaVel
                 {
                     strDecrypt1 = strEncrypt;
                 }
-                if (!string.IsNullOrEmpty(strEncrypt) && !string.IsNullOrEmpty(strDecrypt))
+                if (!string.IsNullOrEmpty(encryptionfile) && !string.IsNullOrEmpty(decryptionfile))
                 {
                     string strPublicKey = "";
                     string strPrivateKey = "";
@@ -134,7 +134,7 @@ namespace LordaVel
                         strPrivateKey = srPrivate.ReadToEnd();
                     }
 
-                    if (!string.IsNullOrEmpty(strEncrypt1) && !string.IsNullOrEmpty(strDecrypt1))
+                    if (File.Exists(strEncrypt1))
                     {
                         bytesEncryptKeys = System.IO.File.ReadAllBytes(strEncrypt1);
                         using (StreamReader srEncrypt = new StreamReader(strDecrypt1))

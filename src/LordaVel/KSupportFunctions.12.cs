@@ -54,7 +54,7 @@ namespace LordaVel
                     {
                         keyStatus = recordSetDecryptUserBlock["status"].ToString();
                     }
-                    if (recordSetDecryptUserBlock["invite_acceptance_phase"] != null)
+                    if (recordSetDecryptUserBlock["invite_acceptance_phase"] != DBNull.Value)
                     {
                         inviteacceptancephase = Convert.ToBoolean(recordSetDecryptUserBlock["invite_acceptance_phase"].ToString());
                     }
@@ -151,7 +151,7 @@ namespace LordaVel
                     {
                         keyStatus = recordSetDecryptUserBlock["status"].ToString();
                     }
-                    if (recordSetDecryptUserBlock["invite_acceptance_phase"] != null)
+                    if (recordSetDecryptUserBlock["invite_acceptance_phase"] != DBNull.Value)
                     {
                         inviteacceptancephase = Convert.ToBoolean(recordSetDecryptUserBlock["invite_acceptance_phase"].ToString());
                     }

@@ -93,7 +93,7 @@ namespace LordaVel
                             // in keysdata.
                             long nKeyID = -1;
                             long nKeyType = -1;
-                            query = "SELECT * FROM keysdata WHERE email like @email and deleted=false";
+                            query = "SELECT * FROM keysdata WHERE email=@email and deleted=false";
                             command = new MySqlCommand(query, connection);
                             command.Parameters.Add("@email", MySqlDbType.String).Value = strLoginID;
                             reader = command.ExecuteReader();

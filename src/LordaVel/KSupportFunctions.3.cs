@@ -251,7 +251,7 @@ namespace LordaVel
                         // Clear the probe result so it is not read as an error later on.
                         strErrorData = "";
                         string strIdentities = "";
-                        foreach (ServiceAccountDetailsHybrid sad in sharedIdentityArray)
+                        foreach (ServiceAccountDetailsHybrid sad in sharedIdentityArray ?? new ServiceAccountDetailsHybrid[0])
                         {
                             strIdentities = strIdentities + "<identity>";
                             strIdentities = strIdentities + "<strEmail>" + sad.strEmail + "</strEmail>";

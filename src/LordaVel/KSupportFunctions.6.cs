@@ -311,7 +311,7 @@ namespace LordaVel
         /// Inserts a keysdata row for the placeholder address as an active, live user key. It then
         /// generates the key pair protected by the password and writes the key file names into that
         /// row. Returns true only after that update runs. If generation fails, the inserted row
-        /// stays without key values.
+        /// is removed again.
         /// </summary>
         private static bool fnGenerateKeysForNewAdminAccount(long nUserMasterID, string strPlainPassword, MySqlConnection connection)
         {
@@ -403,6 +403,13 @@ namespace LordaVel
                         command = new MySqlCommand(sqlStatement, connection);
                         command.ExecuteNonQuery();
                         bRetVal = true;
+                    }
+                    else
+                    {
+                        sqlStatement = "DELETE FROM keysdata WHERE keys_id=@keys_id";
+                        command = new MySqlCommand(sqlStatement, connection);
+                        command.Parameters.Add("@keys_id", MySqlDbType.Int64).Value = Convert.ToInt64(strKeysID);
+                        command.ExecuteNonQuery();
                     }
                 }
             }

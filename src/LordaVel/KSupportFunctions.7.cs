@@ -436,6 +436,10 @@ namespace LordaVel
 			{
 				throw;
 			}
+			finally
+			{
+				if(dr != null) { dr.Close(); dr = null; }
+			}
 			
 			return bNotificationsAllowed;
 		}
@@ -516,8 +520,9 @@ namespace LordaVel
 				if(dr != null) { dr.Close(); dr = null; }
 
 				// **************** Get the URL Subdomain Replacement Text ****************
-				strSQL = "SELECT details from reseller_logos WHERE user_master_id=" + strOwnerID + " AND type=" + ((int)KHelperFunctions.KSecure.KResellerImagesType.block_replacement_url_text).ToString();
+				strSQL = "SELECT details from reseller_logos WHERE user_master_id=@owner_id AND type=" + ((int)KHelperFunctions.KSecure.KResellerImagesType.block_replacement_url_text).ToString();
 				cmd = new MySqlCommand(strSQL, connection);
+				cmd.Parameters.AddWithValue("@owner_id", strOwnerID);
 				dr = cmd.ExecuteReader();
 				if(dr.Read())
 				{
@@ -528,8 +533,9 @@ namespace LordaVel
 				if(dr != null) { dr.Close(); dr = null; }
 			
 				// **************** Get the Logo ****************
-				strSQL = "SELECT details from reseller_logos WHERE user_master_id=" + strOwnerID + " AND type=" + ((int)KHelperFunctions.KSecure.KResellerImagesType.email_logo).ToString();
+				strSQL = "SELECT details from reseller_logos WHERE user_master_id=@owner_id AND type=" + ((int)KHelperFunctions.KSecure.KResellerImagesType.email_logo).ToString();
 				cmd = new MySqlCommand(strSQL, connection);
+				cmd.Parameters.AddWithValue("@owner_id", strOwnerID);
 				dr = cmd.ExecuteReader();
 				if(dr.Read())
 				{
@@ -586,8 +592,9 @@ namespace LordaVel
 				if(dr != null) { dr.Close(); dr = null; }
 				
 				// **************** Get the URL Subdomain Replacement Text ****************
-				strSQL = "SELECT details from reseller_logos WHERE user_master_id=" + strOwnerID + " AND type=" + ((int)KHelperFunctions.KSecure.KResellerImagesType.block_replacement_url_text).ToString();
+				strSQL = "SELECT details from reseller_logos WHERE user_master_id=@owner_id AND type=" + ((int)KHelperFunctions.KSecure.KResellerImagesType.block_replacement_url_text).ToString();
 				cmd = new MySqlCommand(strSQL, connection);
+				cmd.Parameters.AddWithValue("@owner_id", strOwnerID);
 				dr = cmd.ExecuteReader();
 				if(dr.Read())
 				{
@@ -598,8 +605,9 @@ namespace LordaVel
 				if(dr != null) { dr.Close(); dr = null; }
 				
 				// **************** Get the Logo ****************
-				strSQL = "SELECT details from reseller_logos WHERE user_master_id=" + strOwnerID + " AND type=" + ((int)KHelperFunctions.KSecure.KResellerImagesType.email_logo).ToString();
+				strSQL = "SELECT details from reseller_logos WHERE user_master_id=@owner_id AND type=" + ((int)KHelperFunctions.KSecure.KResellerImagesType.email_logo).ToString();
 				cmd = new MySqlCommand(strSQL, connection);
+				cmd.Parameters.AddWithValue("@owner_id", strOwnerID);
 				dr = cmd.ExecuteReader();
 				if(dr.Read())
 				{

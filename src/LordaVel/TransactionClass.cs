@@ -102,7 +102,7 @@ namespace LordaVel
                             command.ExecuteNonQuery();
                         }
                         // Only undone entries are removed. A failed entry is logged and kept, so a
-                        // later Rollback tries it again.
+                        // later Rollback tries it again, and Rollback then throws.
                         lstTransactions.RemoveAt(nIndex);
                     }
                     catch (Exception ex)
@@ -115,6 +115,10 @@ namespace LordaVel
             catch (Exception ex)
             {
                 KHelper.fnCaptureExceptionToLogs("LordaVel", "Application", MethodBase.GetCurrentMethod().ToString(), ex, "");
+            }
+            if (lstTransactions.Count > 0)
+            {
+                throw new Exception("Rollback could not undo " + lstTransactions.Count + " recorded changes");
             }
         }
 
@@ -137,9 +141,9 @@ namespace LordaVel
                     {
                         if (!DBNull.Value.Equals(reader.GetValue(nIndex)))
                         {
-                            // DATETIME values are written in MySQL literal form, yyyy-MM-dd
-                            // HH:mm:ss.
-                            if (reader.GetDataTypeName(nIndex).Equals(MySqlDbType.DateTime.ToString(), StringComparison.InvariantCultureIgnoreCase))
+                            // DATETIME, DATE and TIMESTAMP values are written in MySQL literal
+                            // form, yyyy-MM-dd HH:mm:ss.
+                            if (reader.GetValue(nIndex) is DateTime)
                             {
                                 DateTime dt = KHelper.fnConvertToDateTimeAsDateTime(reader[nIndex].ToString());
                                 strQry += "`" + strColumName + "`='" + dt.ToString("yyyy-MM-dd HH:mm:ss") + "'";
@@ -166,7 +170,9 @@ namespace LordaVel
                         }
                     }
                 }
-                // The key value is quoted and escaped, and a null key becomes ''.
+                // A key read as the last column leaves a comma behind, which goes. The key value
+                // is quoted and escaped, and a null key becomes ''.
+                strQry = strQry.TrimEnd(',');
                 strQry += " WHERE `" + strPrimaryKey + "`='" + MySqlHelper.EscapeString(strPrimayKeyValue ?? "") + "'";
                 
             }

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Xml;
 using KSecure;
 using MySql.Data.MySqlClient;
 using Xunit;
@@ -62,6 +63,21 @@ namespace LordaVel.Tests
             Assert.True(KMaintenance.fnReplacePasswordOnTheKeys(ref transaction, db.Connection, "HybPass1", "HybPass2", nUserID, 4));
             Assert.True(Opens(strHybridKeys, strDec, "HybPass2"));
             Assert.Equal("true", Service.Call("KAuth", "LOGIN", LoginXml(strEmail, "HybPass2")).Text("/jalnofen/result"));
+
+            // Keys made without shared identities or an administrator go to the server too.
+            Assert.True(KSupportFunctions.fnGenerateKeys(out string strEnc, out string strDec2, out string strDate, "plain@" + strDomain, "PlainPass1"));
+            Assert.True(Opens(strHybridKeys, strDec2, "PlainPass1"));
+        }
+
+        [Fact]
+        public void LoginIdWithAWildcardFindsItsOwnIdentity()
+        {
+            long nID = LicensedCorporate(true, out string strDomain, out string strAdminEmail, out string strLicenseID);
+            db.Exec("INSERT INTO keysdata (key_type, email, validfrom, validto, created) VALUES (1, 'x_lee@" + strDomain + "', UTC_DATE, UTC_DATE, UTC_TIMESTAMP), (0, 'x%lee@" + strDomain + "', UTC_DATE, UTC_DATE, UTC_TIMESTAMP)");
+            db.Exec("INSERT INTO r_domain_keys (domain_id, keys_id) SELECT domain_id, LAST_INSERT_ID() + 1 FROM domains WHERE domain='" + strDomain + "'");
+            db.Exec("UPDATE onsite_configuration SET manager_url='http://127.0.0.1:8080/onsite/' WHERE user_master_id=" + nID);
+            XmlDocument reply = Service.Call("KAuth", "CHECK_LOGIN_ID", "<parameters><loginid>x%lee@" + strDomain + "</loginid></parameters>");
+            Assert.Equal("http://127.0.0.1:8080/onsite/", reply.Text("/jalnofen/data"));
         }
 
         [Fact]
@@ -75,6 +91,13 @@ namespace LordaVel.Tests
             Assert.True(KSupportFunctions.fnMoveKeysToHybridServer(nKeysID, strStandIn, db.Connection, out string strError), strError);
             Assert.True(Opens(strHybridKeys, strDec, "LocPass1"));
             Assert.StartsWith(Constants.PRIVATEKEYSIGNATURE_START, File.ReadAllText("/tmp/lordavel/individual/" + strDec));
+
+            // A key without a corporate copy moves all the same.
+            string strDec2 = AddUser(nID, strDomain, strAdminEmail, strLicenseID, "cy@" + strDomain, "LocPass2");
+            File.Delete("/tmp/lordavel/corporate/" + Path.GetFileNameWithoutExtension(strDec2) + ".gxk");
+            nKeysID = Convert.ToInt64(db.Scalar("SELECT keys_id FROM keysdata WHERE email='cy@" + strDomain + "'"));
+            Assert.True(KSupportFunctions.fnMoveKeysToHybridServer(nKeysID, strStandIn, db.Connection, out strError), strError);
+            Assert.True(Opens(strHybridKeys, strDec2, "LocPass2"));
         }
     }
 }

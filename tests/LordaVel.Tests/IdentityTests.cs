@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Xml;
 using KHelperFunctions;
+using MySql.Data.MySqlClient;
 using Xunit;
 using static LordaVel.Tests.TwoFactorTests;
 
@@ -73,6 +74,23 @@ namespace LordaVel.Tests
             transactions.Rollback();
             Assert.Equal(0L, Convert.ToInt64(db.Scalar("SELECT count(*) FROM keysdata WHERE email='" + strEmail + "'")));
             Assert.Equal(0L, Convert.ToInt64(db.Scalar("SELECT count(*) FROM temporary_hold, keysdata WHERE temporary_hold.keys_id=keysdata.keys_id AND email='" + strEmail + "'")));
+
+            // A row read with its key as the last column and a DATE value is put back as it was.
+            string strKeysID = Convert.ToString(db.Scalar("SELECT keys_id FROM keysdata WHERE email='" + strAdminEmail + "'"));
+            object oValidTo = db.Scalar("SELECT validto FROM keysdata WHERE keys_id=" + strKeysID);
+            using (MySqlDataReader reader = new MySqlCommand("SELECT email, DATE(validto) AS validto, keys_id FROM keysdata WHERE keys_id=" + strKeysID, db.Connection).ExecuteReader())
+            {
+                reader.Read();
+                transactions.fnAddTransaction(Transactions.fnGetRollBackQuery(reader, "keysdata", "keys_id", strKeysID));
+            }
+            db.Exec("UPDATE keysdata SET email='moved@" + strDomain + "', validto='2000-01-01' WHERE keys_id=" + strKeysID);
+            transactions.Rollback();
+            Assert.Equal(strAdminEmail, db.Scalar("SELECT email FROM keysdata WHERE keys_id=" + strKeysID));
+            Assert.Equal(oValidTo, db.Scalar("SELECT validto FROM keysdata WHERE keys_id=" + strKeysID));
+
+            // A change that cannot be undone is not passed over in silence.
+            transactions.fnAddTransaction("UPDATE no_such_table SET x=1");
+            Assert.ThrowsAny<Exception>(() => transactions.Rollback());
         }
 
         [Fact]

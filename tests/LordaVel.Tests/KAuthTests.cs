@@ -75,7 +75,9 @@ namespace LordaVel.Tests
             string strEmail = TestData.NewEmail();
             TestData.CreateIndividual(db, strEmail, "Passw0rd!", out string strKeysID);
             string strPhone = "447700902" + strEmail.Substring(3, 3).GetHashCode().ToString().Substring(1, 3);
-            PairPhone(strEmail, strPhone);
+            PairPhone(strEmail, strPhone, Service.Call("KAuth", "LOGIN", LoginXml(strEmail, "Passw0rd!")).Text("//token"));
+            // Once paired, the password alone does not sign in.
+            Assert.Equal("false", Service.Call("KAuth", "LOGIN", LoginXml(strEmail, "Passw0rd!")).Text("/jalnofen/result"));
 
             XmlDocument check = Service.Call("KAuth", "CHECK_LOGIN_ID_WITH_2FA", "<parameters><loginid>" + strEmail + "</loginid></parameters>");
             Assert.Equal("true", check.Text("//twofactor"));

@@ -79,6 +79,23 @@ namespace LordaVel.Tests
         }
 
         [Fact]
+        public void ResellerBrandingComesFromTheOwnerAndStaysAsGivenWithoutOne()
+        {
+            long nID = NewCorporate(out string strDomain, out string strAdminEmail);
+            db.Exec("UPDATE user_master SET owner_id=" + nID + " WHERE user_master_id=" + nID);
+            db.Exec("INSERT INTO reseller_logos (user_master_id, type, details) VALUES (" + nID + ", 0, 'logo.png'), (" + nID + ", 1, 'mail')");
+            string strLogo = "", strText = "";
+            KSupportFunctions.fnGetResellerLogoURLAndURLToReplace("admin@" + strDomain, ref strLogo, ref strText, db.Connection);
+            Assert.Equal("https://mail.securemail.example/Content/customimages/resellerlogos/logo.png", strLogo);
+
+            strLogo = "given";
+            strText = "given";
+            KSupportFunctions.fnGetResellerLogoURLAndURLToReplace(TestData.NewEmail(), ref strLogo, ref strText, db.Connection);
+            Assert.Equal("given", strLogo);
+            Assert.Equal("given", strText);
+        }
+
+        [Fact]
         public void TokenAndAccountLookupsFindTheOwner()
         {
             long nID = NewCorporate(out string strDomain, out string strAdminEmail);

@@ -48,9 +48,56 @@ namespace LordaVel.Tests
         [Fact]
         public void ChangeWithAWrongOldPasswordLeavesTheKeyAsItWas()
         {
-            long nUserID = TestData.CreateIndividual(db, TestData.NewEmail(), "OldPass1", out string strKeysID);
+            string strEmail = TestData.NewEmail();
+            long nUserID = TestData.CreateIndividual(db, strEmail, "OldPass1", out string strKeysID);
             Assert.False(ChangePassword(nUserID, "NotMine", "NewPass2"));
             Assert.True(Opens(DecryptionFile(strKeysID), "OldPass1"));
+
+            // A second identity that the old password does not open fails the change, and the
+            // mobile copy of the first key is put back as it was.
+            string strSecond = TestData.NewEmail();
+            KSupportFunctions.fnGenerateKeys(out string strEnc, out string strDec, out string strDate, strSecond, "Other1");
+            db.Exec("INSERT INTO keysdata (email, validfrom, validto, created, keydate, encryptionkey, decryptionkey) VALUES ('" + strSecond + "', UTC_DATE, UTC_DATE, UTC_TIMESTAMP, '" + strDate + "', '" + strEnc + "', '" + strDec + "')");
+            db.Exec("INSERT INTO r_retail_users_keys (keys_id, user_master_id) VALUES (LAST_INSERT_ID(), " + nUserID + ")");
+            string strMobileCopy = strFolder + DecryptionFile(strKeysID) + ".symm";
+            System.IO.File.WriteAllText(strMobileCopy, "before");
+            Assert.False(ChangePassword(nUserID, "OldPass1", "NewPass2"));
+            Assert.Equal("before", System.IO.File.ReadAllText(strMobileCopy));
+            Assert.True(Opens(DecryptionFile(strKeysID), "OldPass1"));
+        }
+
+        [Fact]
+        public void AccountWithoutIdentitiesChangesItsPasswordHash()
+        {
+            string strLoginID = TestData.NewEmail();
+            MySqlTransaction transaction = db.Connection.BeginTransaction();
+            Assert.True(KSupportFunctions.fnUserMaster_Insert(out string strUserMasterID, db.Connection, ref transaction, strLoginID, "Old1", "", "", false,
+                null, null, null, null, null, null, null, null, null, strLoginID, null, 2, null, -1, null, false, ""));
+            transaction.Commit();
+            long nUserID = Convert.ToInt64(strUserMasterID);
+
+            transaction = db.Connection.BeginTransaction();
+            Assert.True(KMaintenance.fnReplacePasswordOnTheKeys(ref transaction, db.Connection, "Old1", "New2", nUserID, 2));
+            Assert.Contains("<result>true</result>", KSupportFunctions.LOGIN(strLoginID, "New2"));
+            transaction = db.Connection.BeginTransaction();
+            Assert.True(KMaintenance.fnReplacePasswordOnSingleKey(ref transaction, db.Connection, "New2", "New3", false, nUserID, 2, ""));
+            Assert.Contains("<result>true</result>", KSupportFunctions.LOGIN(strLoginID, "New3"));
+        }
+
+        [Fact]
+        public void CorporateBackupHoldsTheAdministratorsCopyOfADomainRingKey()
+        {
+            long nID = Corporate.CreateLicensed(db, 5, out string strDomain, out string strAdminEmail, out string strLicenseID);
+            string strEmail = "ring@" + strDomain;
+            Assert.True(KSupportFunctions.fnDomainEmail_Insert(db.Connection, strAdminEmail, "AdminPass1", strDomain, strEmail, false, "", strLicenseID, nID.ToString(), out string strRef, "DEFAULT GROUP", true, TwoFactorTests.E("RingPass1")));
+            string strRing = "ring_" + Guid.NewGuid().ToString("N") + ".p12";
+            System.IO.File.WriteAllText("/tmp/lordavel/corporate/" + strRing, Convert.ToBase64String(SymmIOS.Encrypt(System.Text.Encoding.UTF8.GetBytes("RINGKEY"), "AdminPass1")));
+            db.Exec("INSERT INTO quatefenring (keys_id, keyfilename) SELECT keys_id, '" + strRing + "' FROM keysdata WHERE email='" + strEmail + "'");
+
+            var reply = new XmlDocument();
+            reply.LoadXml(KMaintenance.fnGetAllKeysBackUpForCorporateAdminUser(nID, db.Connection, "AdminPass1", "Backup1", false));
+            Assert.True(Symm.Decrypt(reply.Text("//identitiesbackup"), "Backup1", out string strKeys));
+            Assert.Contains("<galakeyringkey><EMAIL_" + strRing + ">" + Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes("RINGKEY")) + "</", strKeys);
         }
 
         [Fact]
