@@ -64,6 +64,15 @@ namespace LordaVel.Tests
             Assert.True(Opens(strHybridKeys, strDec, "HybPass2"));
             Assert.Equal("true", Service.Call("KAuth", "LOGIN", LoginXml(strEmail, "HybPass2")).Text("/jalnofen/result"));
 
+            // An identity on the server that the old password does not open fails the change,
+            // though a later one opens.
+            AddUser(nID, strDomain, strAdminEmail, strLicenseID, "zed@" + strDomain, "ZedPass1");
+            long nZedID = Convert.ToInt64(db.Scalar("SELECT user_master_id FROM user_master WHERE loginid='zed@" + strDomain + "'"));
+            db.Exec("DELETE FROM r_retail_users_keys WHERE user_master_id=" + nZedID);
+            db.Exec("INSERT INTO r_retail_users_keys (keys_id, user_master_id) SELECT keys_id, " + nZedID + " FROM keysdata WHERE email IN ('" + strEmail + "', 'zed@" + strDomain + "') ORDER BY keys_id");
+            transaction = db.Connection.BeginTransaction();
+            Assert.False(KMaintenance.fnReplacePasswordOnTheKeys(ref transaction, db.Connection, "ZedPass1", "ZedPass2", nZedID, 4));
+
             // Keys made without shared identities or an administrator go to the server too.
             Assert.True(KSupportFunctions.fnGenerateKeys(out string strEnc, out string strDec2, out string strDate, "plain@" + strDomain, "PlainPass1"));
             Assert.True(Opens(strHybridKeys, strDec2, "PlainPass1"));

@@ -96,6 +96,17 @@ namespace LordaVel.Tests
         }
 
         [Fact]
+        public void CloudDetailsOfAnIdentityKeepTheAfternoonHour()
+        {
+            string strEmail = TestData.NewEmail();
+            TestData.CreateIndividual(db, strEmail, "Pass1", out string strKeysID);
+            db.Exec("INSERT INTO cloud (keys_id, region, bucket, created, modified) VALUES (" + strKeysID + ", 'r', 'b', '2026-01-01 15:30:00', '2026-01-02 23:05:00')");
+            string strCloud = KSupportFunctions.fnGetCloudDetailsForEmailID(strEmail, db.Connection);
+            Assert.Contains("<created>2026-01-01 15:30:00</created>", strCloud);
+            Assert.Contains("<modified>2026-01-02 23:05:00</modified>", strCloud);
+        }
+
+        [Fact]
         public void TokenAndAccountLookupsFindTheOwner()
         {
             long nID = NewCorporate(out string strDomain, out string strAdminEmail);

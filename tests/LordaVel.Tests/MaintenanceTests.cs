@@ -64,6 +64,8 @@ namespace LordaVel.Tests
             Assert.False(ChangePassword(nUserID, "OldPass1", "NewPass2"));
             Assert.Equal("before", System.IO.File.ReadAllText(strMobileCopy));
             Assert.True(Opens(DecryptionFile(strKeysID), "OldPass1"));
+            // The first identity that the password opens lets the user in.
+            Assert.Contains("<result>true</result>", KSupportFunctions.LOGIN(strEmail, "OldPass1"));
         }
 
         [Fact]
