@@ -102,7 +102,7 @@ namespace LordaVel
                             command.ExecuteNonQuery();
                         }
                         // Only undone entries are removed. A failed entry is logged and kept, so a
-                        // later Rollback tries it again, and Rollback then throws.
+                        // later Rollback tries it again; this one throws once the walk is done.
                         lstTransactions.RemoveAt(nIndex);
                     }
                     catch (Exception ex)
