@@ -34,9 +34,6 @@ namespace JALNOFENAuth
                         
                         strReturnValue = fnValidateKey(strXMLParameters);
 
-                        System.Xml.XmlDocument xmlDocument = new System.Xml.XmlDocument();
-                        xmlDocument.LoadXml(strReturnValue);
-
                         TalriTec.Common.KCommEventArgs resArgs = new TalriTec.Common.KCommEventArgs();
 
                         resArgs.fnParseResult(strReturnValue);
@@ -65,25 +62,24 @@ namespace JALNOFENAuth
                         strReturnValue = fnLogin(strXMLParameters);
                         break;
                     case "LOGIN_TO_ROLE":
-                        string strMysqlconnectionstring1 = ConfigReader.ConfigReader.fnReadConnectionString("quatefendb");
-                        MySqlConnection connection1 = KSupportFunctions.fnMySqlConnection(strMysqlconnectionstring1);
-                        connection1.Open();
-                        System.Xml.XmlDocument xmlParameters1 = new XmlDocument();
-                        xmlParameters1.LoadXml(strXMLParameters);
-                        string strroleToken = xmlParameters1.GetElementsByTagName("token")[0].InnerText;
-                        long nUserMasterID1 = fnGetUserMasterIDFromToken(strroleToken, connection1);
-                        int nusertype1 = (int)KSupportFunctions.fnGetUserTypeFromToken(strroleToken, connection1);
-                        if (nUserMasterID1 != -1 && nusertype1 == (int)KHelper.KUserType.kINDIVIDUAL_USER_TYPE)
+                        string strRoleConnectionString = ConfigReader.ConfigReader.fnReadConnectionString("quatefendb");
+                        MySqlConnection roleConnection = KSupportFunctions.fnMySqlConnection(strRoleConnectionString);
+                        roleConnection.Open();
+                        xmlParameters.LoadXml(strXMLParameters);
+                        string strRoleToken = xmlParameters.GetElementsByTagName("token")[0].InnerText;
+                        long nRoleUserMasterID = fnGetUserMasterIDFromToken(strRoleToken, roleConnection);
+                        int nRoleUserType = KSupportFunctions.fnGetUserTypeFromToken(strRoleToken, roleConnection);
+                        if (nRoleUserMasterID != -1 && nRoleUserType == (int)KHelper.KUserType.kINDIVIDUAL_USER_TYPE)
                         {
-                            long nroleac = fnGetRoleAccessIDFromToken(strroleToken, connection1);
-                            if (nroleac != -1)
+                            long nRoleAccessID = fnGetRoleAccessIDFromToken(strRoleToken, roleConnection);
+                            if (nRoleAccessID != -1)
                             {
                                 string loginid = "";
                                 string strquery = "SELECT loginid FROM user_master where user_master_id=@user_master_id";
                                 
                                 
-                                MySqlCommand command = new MySqlCommand(strquery, connection1);
-                                command.Parameters.Add("@user_master_id", MySqlDbType.Int64).Value = nroleac;
+                                MySqlCommand command = new MySqlCommand(strquery, roleConnection);
+                                command.Parameters.Add("@user_master_id", MySqlDbType.Int64).Value = nRoleAccessID;
                                 MySqlDataReader reader = command.ExecuteReader();
                                 if (reader.Read())
                                 {
@@ -104,7 +100,7 @@ namespace JALNOFENAuth
                             }
                             else
                             {
-                                QuatefenShareCommon.CodeBehind.fnLogToFile("There isnt any role defined for the user id" + nUserMasterID1, 4, null);
+                                QuatefenShareCommon.CodeBehind.fnLogToFile("There isnt any role defined for the user id" + nRoleUserMasterID, 4, null);
                                 strReturnValue =
                                    KHelper.fnGenerateReturnXML("jalnofen", "false", "No role defined for user", KReturnCodes.ERROR_TOKEN_NOT_VALID);
                             }
@@ -115,11 +111,11 @@ namespace JALNOFENAuth
                             QuatefenShareCommon.CodeBehind.fnLogToFile("Cannot get user_id or the user is not an individual", 4, null);
                             strReturnValue = KHelper.fnGenerateReturnXML("jalnofen", "false", "No role defined for user", KReturnCodes.ERROR_TOKEN_NOT_VALID);
                         }
-                        if (connection1 != null)
+                        if (roleConnection != null)
                         {
-                            connection1.Close();
+                            roleConnection.Close();
                             
-                            connection1 = null;
+                            roleConnection = null;
                         }
                         break;
 
@@ -162,10 +158,10 @@ namespace JALNOFENAuth
                                         strReturnValue = strReturnValue.Replace("<usertype>" + ((int)KHelper.KUserType.kINDIVIDUAL_USER_TYPE) + "</usertype>", "<usertype>" + ((int)KHelper.KUserType.kCORPORATE_USER_TYPE) + "</usertype>");
                                         System.Xml.XmlDocument doc = new System.Xml.XmlDocument();
                                         doc.LoadXml(strReturnValue);
-                                        System.Xml.XmlNode rollButtonTextNode = doc.SelectSingleNode(@"/jalnofen/data/login_data/rolebutton");
-                                        if (rollButtonTextNode != null)
+                                        System.Xml.XmlNode roleButtonTextNode = doc.SelectSingleNode(@"/jalnofen/data/login_data/rolebutton");
+                                        if (roleButtonTextNode != null)
                                         {
-                                            rollButtonTextNode.InnerText = "";
+                                            roleButtonTextNode.InnerText = "";
                                         }
 
                                         System.Xml.XmlNode attrFlagParent = doc.SelectSingleNode(@"/jalnofen/data/login_data/AttributeFlags");
@@ -254,8 +250,8 @@ namespace JALNOFENAuth
                                                         {
                                                             attributes.fnSetAttribute(Attributes.ATTRIBUTES.ALLOW_REVOKE_FLAG);
                                                         }
-                                                        bool bIsReadReceiptCapabilityAllowed = Convert.ToBoolean(reader["addons_allow_secure_sign_capability"].ToString());
-                                                        if (bIsReadReceiptCapabilityAllowed)
+                                                        bool bIsSecureSignCapabilityAllowed = Convert.ToBoolean(reader["addons_allow_secure_sign_capability"].ToString());
+                                                        if (bIsSecureSignCapabilityAllowed)
                                                         {
                                                             attributes.fnSetAttribute(Attributes.ATTRIBUTES.ALLOW_SECURE_SIGN_FLAG);
                                                         }
@@ -265,14 +261,14 @@ namespace JALNOFENAuth
                                                             attributes.fnSetAttribute(Attributes.ATTRIBUTES.ALLOW_ADDITIONAL_AUTHENTICATION_FLAG);
                                                         }
 
-                                                        bool bAddaServiceUsers = Convert.ToBoolean(reader["addons_allow_add_user_direct"].ToString());
-                                                        if (bAddaServiceUsers)
+                                                        bool bIsAddServiceUsersAllowed = Convert.ToBoolean(reader["addons_allow_add_user_direct"].ToString());
+                                                        if (bIsAddServiceUsersAllowed)
                                                         {
                                                             attributes.fnSetAttribute(Attributes.ATTRIBUTES.ALLOW_ADD_SERVICE_USERS_FLAG);
                                                         }
 
-                                                        bool bifgroupsenable = Convert.ToBoolean(reader["addons_allow_group_definition"].ToString());
-                                                        if (bifgroupsenable)
+                                                        bool bIsGroupsEnabled = Convert.ToBoolean(reader["addons_allow_group_definition"].ToString());
+                                                        if (bIsGroupsEnabled)
                                                         {
                                                             attributes.fnSetAttribute(Attributes.ATTRIBUTES.ENABLE_GROUPS_FLAG);
                                                         }
@@ -824,8 +820,8 @@ namespace JALNOFENAuth
                 if (!string.IsNullOrEmpty(strLoginID))
                 {
                     string strCurrentFolder = ConfigReader.ConfigReader.fnReadWebConfigData("individualfolder");
-                    bool ResultOfCalss=KHelperFunctions.TwoFactorFunctions.fnCheckIfTheMobileIsAlreadyPaired(strCurrentFolder, strLoginID, strPhone);
-                    if (ResultOfCalss)
+                    bool bIsPaired=KHelperFunctions.TwoFactorFunctions.fnCheckIfTheMobileIsAlreadyPaired(strCurrentFolder, strLoginID, strPhone);
+                    if (bIsPaired)
                     {
                         strReturnValue = KHelperFunctions.KHelper.fnGenerateReturnXML("jalnofen", "true", "", "");
                     }
@@ -1918,11 +1914,11 @@ namespace JALNOFENAuth
 
                 string strCurrentFolder = ConfigReader.ConfigReader.fnReadWebConfigData("individualfolder");
                 string errorMsg = "";
-                string Filename = "";
-                bool result = KHelperFunctions.TwoFactorFunctions.fnGenerate2FAKey(strCurrentFolder, strLoginID, generatedKeyEncrypted, out Filename, out errorMsg);
+                string strFileName = "";
+                bool result = KHelperFunctions.TwoFactorFunctions.fnGenerate2FAKey(strCurrentFolder, strLoginID, generatedKeyEncrypted, out strFileName, out errorMsg);
                 if (result)
                 {
-                    strFinalXMLData = KHelperFunctions.KHelper.fnGenerateReturnXML("jalnofen", "true", "ok", "<jalnofen_data><filename>"+ Filename+ "</filename></jalnofen_data>");
+                    strFinalXMLData = KHelperFunctions.KHelper.fnGenerateReturnXML("jalnofen", "true", "ok", "<jalnofen_data><filename>"+ strFileName+ "</filename></jalnofen_data>");
                 }
                 else
                 {
@@ -1961,17 +1957,14 @@ namespace JALNOFENAuth
                     strOTP = xmlParameters.SelectSingleNode("/jalnofen/OTP").InnerText;
                     if (!string.IsNullOrEmpty(strOTP))
                     {
-                        string dd = "";
-                        if (SymmIOS.Decrypt(strOTP, KSecure.Constants.IOSEXCHANGE, out dd)){
-                            strDecOTP = dd;
-                        }
+                        SymmIOS.Decrypt(strOTP, KSecure.Constants.IOSEXCHANGE, out strDecOTP);
                     }
                 }
                 
 
                 string strCurrentFolder = ConfigReader.ConfigReader.fnReadWebConfigData("individualfolder");
                 string errorMessage = "";
-                bool bResult = KHelperFunctions.TwoFactorFunctions.fnValidDateOTP(strCurrentFolder, strDecOTP, strLoginID.Trim(), out errorMessage);
+                bool bResult = KHelperFunctions.TwoFactorFunctions.fnValidateOTP(strCurrentFolder, strDecOTP, strLoginID.Trim(), out errorMessage);
                 if (bResult)
                 {
                     strFinalXMLData = KHelperFunctions.KHelper.fnGenerateReturnXML("jalnofen", "true", "", "");
@@ -2016,11 +2009,7 @@ namespace JALNOFENAuth
                     strDeviceID = xmlParameters.SelectSingleNode("/parameters/deviceid").InnerText;
                     if (!string.IsNullOrEmpty(strDeviceID))
                     {
-                        string dd = "";
-                        if (SymmIOS.Decrypt(strDeviceID, KSecure.Constants.IOSEXCHANGE, out dd))
-                        {
-                            strDecDeviceID = dd;
-                        }
+                        SymmIOS.Decrypt(strDeviceID, KSecure.Constants.IOSEXCHANGE, out strDecDeviceID);
                     }
                 }
 
@@ -2113,11 +2102,7 @@ namespace JALNOFENAuth
                     strPhone = xmlParameters.SelectSingleNode("/parameters/phone").InnerText;
                     if (!string.IsNullOrEmpty(strPhone))
                     {
-                        string dd = "";
-                        if (SymmIOS.Decrypt(strPhone, KSecure.Constants.IOSEXCHANGE, out dd))
-                        {
-                            strPhoneDec = dd;
-                        }
+                        SymmIOS.Decrypt(strPhone, KSecure.Constants.IOSEXCHANGE, out strPhoneDec);
                     }
                 }
 
@@ -2169,11 +2154,7 @@ namespace JALNOFENAuth
                     strOTP = xmlParameters.SelectSingleNode("/parameters/OTP").InnerText;
                     if (!string.IsNullOrEmpty(strOTP))
                     {
-                        string dd = "";
-                        if (SymmIOS.Decrypt(strOTP, KSecure.Constants.IOSEXCHANGE, out dd))
-                        {
-                            strOTPDec = dd;
-                        }
+                        SymmIOS.Decrypt(strOTP, KSecure.Constants.IOSEXCHANGE, out strOTPDec);
                     }
                 }
 
@@ -2182,11 +2163,7 @@ namespace JALNOFENAuth
                     strPhone = xmlParameters.SelectSingleNode("/parameters/Phone").InnerText;
                     if (!string.IsNullOrEmpty(strPhone))
                     {
-                        string dd = "";
-                        if (SymmIOS.Decrypt(strPhone, KSecure.Constants.IOSEXCHANGE, out dd))
-                        {
-                            strPhoneTempDec = dd;
-                        }
+                        SymmIOS.Decrypt(strPhone, KSecure.Constants.IOSEXCHANGE, out strPhoneTempDec);
                     }
                 }
 

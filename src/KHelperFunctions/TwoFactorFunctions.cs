@@ -149,7 +149,7 @@ namespace KHelperFunctions
         /// Accepts the pending SMS login code before it expires (and uses it up), or the current
         /// time-based code of the stored key (30-second steps, one step either side).
         /// </summary>
-        public static bool fnValidDateOTP(string strFolder, string strOTP, string strLoginID, out string strError)
+        public static bool fnValidateOTP(string strFolder, string strOTP, string strLoginID, out string strError)
         {
             if (fnTakePending(strFolder, strLoginID, "login", strOTP, out strError) != null) { return true; }
             XmlNode key = fnLoad(strFolder, strLoginID).SelectSingleNode("/twofactor/key");
