@@ -1125,14 +1125,14 @@ int nQuatefenRingKeyCount=0;
         /// Defaults are set before the connection opens, so they hold whenever no licence row is
         /// found.
         /// </summary>
-        public static void fnGetSubscriptionNoForKeyID(string strKeysID, out string strSubscriptioNo, out string license_no, out string validuntil, out int nQuatefenRingKeyCount)
+        public static void fnGetSubscriptionNoForKeyID(string strKeysID, out string strSubscriptionNo, out string license_no, out string validuntil, out int nQuatefenRingKeyCount)
         {
 
             MySqlConnection connection = null;
             MySqlCommand command = null;
             MySqlDataReader dr = null;
             // These stand when the key has no linked licence.
-            strSubscriptioNo = "Assign"; 
+            strSubscriptionNo = "Assign"; 
             license_no="-1";
             validuntil="";
             nQuatefenRingKeyCount=0;
@@ -1156,7 +1156,7 @@ int nQuatefenRingKeyCount=0;
                 {
                     // Plain concatenation with no separator, for example license_type 3,
                     // user_master_id 42 and license_id 7 give "3427".
-                    strSubscriptioNo = dr["license_type"].ToString() + dr["user_master_id"].ToString() + dr["license_id"].ToString();
+                    strSubscriptionNo = dr["license_type"].ToString() + dr["user_master_id"].ToString() + dr["license_id"].ToString();
                     license_no = dr["license_id"].ToString();
                     // A NULL days value becomes "" and Convert.ToInt32 throws.
                     int days = Convert.ToInt32(dr["days"].ToString());

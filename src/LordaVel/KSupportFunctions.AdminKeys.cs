@@ -263,16 +263,16 @@ namespace LordaVel
                         keysList[nIndex] = strKey;
                         nIndex++;
                     }
-                    string[] unmerggedKeysList = null;
-                    bRetVal = WebServiceCaller.fnGenerateGXKForAdminKey(keysList, strAdminPassword, strAdminEmail, strUnsecuredPublicKey, bGenerateOnlyForAdminKey,out unmerggedKeysList, out strError, strGatewayHandle);
-                    if (bRetVal && unmerggedKeysList != null && unmerggedKeysList.Length > 0)
+                    string[] unmergedKeysList = null;
+                    bRetVal = WebServiceCaller.fnGenerateGXKForAdminKey(keysList, strAdminPassword, strAdminEmail, strUnsecuredPublicKey, bGenerateOnlyForAdminKey,out unmergedKeysList, out strError, strGatewayHandle);
+                    if (bRetVal && unmergedKeysList != null && unmergedKeysList.Length > 0)
                     {
                         //SET ADMIN_NEEDS_KEY=true IN KEYSDATA
                         string strDecryptionKeysList = "(";
                         command = new MySqlCommand();
                         command.Connection = connection;
                         int nKeyIndex = 0;
-                        foreach (string strUnMergedDecryptionKey in unmerggedKeysList)
+                        foreach (string strUnMergedDecryptionKey in unmergedKeysList)
                         {
                             if (strDecryptionKeysList != "(")
                             {

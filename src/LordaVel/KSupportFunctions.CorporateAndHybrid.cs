@@ -78,8 +78,6 @@ namespace LordaVel
                 string strIndiDir = ConfigReader.ConfigReader.fnReadWebConfigData("individualfolder").ToString();
                 string encryptionfile = "";
                 string decryptionfile = "";
-                string encrpFile = "";
-                string decryFile = "";
 
                 //GET ALL INFO FROM KEYS_ID
                 strSql = "SELECT * FROM keysdata where keys_id=@keys_id and deleted=false";
@@ -92,10 +90,6 @@ namespace LordaVel
                     string strEmail = datareader["email"].ToString();
                     encryptionfile = datareader["encryptionkey"].ToString();
                     decryptionfile = datareader["decryptionkey"].ToString();
-
-                    decryFile = decryptionfile;
-                    encrpFile = encryptionfile;
-
                 }
                 // MySql.Data allows only one open reader per connection, so each reader is closed
                 // before the next command on the same connection runs.
@@ -105,17 +99,17 @@ namespace LordaVel
                     datareader = null;
                 }
 
-                string strEncrypt = Path.Combine(strIndiDir, encryptionfile);
-                string strDecrypt = Path.Combine(strIndiDir, decryptionfile);
+                string strEncryptionKeyPath = Path.Combine(strIndiDir, encryptionfile);
+                string strDecryptionKeyPath = Path.Combine(strIndiDir, decryptionfile);
                 // The corporate copy is named after the decryption file with ".txt" replaced by
                 // ".gxk"; for example "abc.txt" becomes "abc.gxk".
-                string strEncrypt1 = Path.Combine(strGxkDir, decryFile.Replace(".txt", ".gxk"));
+                string strCorporateGXKPath = Path.Combine(strGxkDir, decryptionfile.Replace(".txt", ".gxk"));
                 // This corporate-folder path is named after the encryption file. When no such file
                 // exists, it falls back to the individual-folder encryption file (see below).
-                string strDecrypt1 = Path.Combine(strGxkDir, encrpFile);
-                if (!File.Exists(strDecrypt1))
+                string strCorporateEncryptionKeyPath = Path.Combine(strGxkDir, encryptionfile);
+                if (!File.Exists(strCorporateEncryptionKeyPath))
                 {
-                    strDecrypt1 = strEncrypt;
+                    strCorporateEncryptionKeyPath = strEncryptionKeyPath;
                 }
                 if (!string.IsNullOrEmpty(encryptionfile) && !string.IsNullOrEmpty(decryptionfile))
                 {
@@ -125,19 +119,19 @@ namespace LordaVel
 
                     byte[] bytesEncryptKeys = null;
 
-                    using (StreamReader srPubic = new StreamReader(strEncrypt))
+                    using (StreamReader srPublic = new StreamReader(strEncryptionKeyPath))
                     {
-                        strPublicKey = srPubic.ReadToEnd();
+                        strPublicKey = srPublic.ReadToEnd();
                     }
-                    using (StreamReader srPrivate = new StreamReader(strDecrypt))
+                    using (StreamReader srPrivate = new StreamReader(strDecryptionKeyPath))
                     {
                         strPrivateKey = srPrivate.ReadToEnd();
                     }
 
-                    if (File.Exists(strEncrypt1))
+                    if (File.Exists(strCorporateGXKPath))
                     {
-                        bytesEncryptKeys = System.IO.File.ReadAllBytes(strEncrypt1);
-                        using (StreamReader srEncrypt = new StreamReader(strDecrypt1))
+                        bytesEncryptKeys = System.IO.File.ReadAllBytes(strCorporateGXKPath);
+                        using (StreamReader srEncrypt = new StreamReader(strCorporateEncryptionKeyPath))
                         {
                             strEncryptKey = srEncrypt.ReadToEnd();
                         }
@@ -171,15 +165,15 @@ namespace LordaVel
                             // the start signature, the decryption file name and the end signature.
                             strPrivateKey = KSecure.Constants.PRIVATEKEYSIGNATURE_START + decryptionfile + KSecure.Constants.PRIVATEKEYSIGNATURE_END;
                             string strCorpPvtKey = KSecure.Constants.PRIVATEKEYSIGNATURE_START + decryptionfile + KSecure.Constants.PRIVATEKEYSIGNATURE_END;
-                            using (StreamWriter swPrivate = new StreamWriter(strDecrypt))
+                            using (StreamWriter swPrivate = new StreamWriter(strDecryptionKeyPath))
                             {
                                 swPrivate.Write(strPrivateKey);
                             }
                             // The .gxk copy gets the same marker, but only when a decryption file
                             // name was stored for this row.
-                            if (!string.IsNullOrEmpty(decryFile))
+                            if (!string.IsNullOrEmpty(decryptionfile))
                             {
-                                using (StreamWriter swPvt = new StreamWriter(strEncrypt1))
+                                using (StreamWriter swPvt = new StreamWriter(strCorporateGXKPath))
                                 {
                                     swPvt.Write(strCorpPvtKey);
                                 }
@@ -491,7 +485,7 @@ namespace LordaVel
             MySqlDataReader datareader = null;
             MySqlCommand command = null;
             string strSql = "";
-            bool internalCls = false;
+            bool bLocalConnection = false;
             try
             {
                 if (connection == null)
@@ -500,7 +494,7 @@ namespace LordaVel
 
                     connection = fnMySqlConnection(strConnection);
                     connection.Open();
-                    internalCls = true;
+                    bLocalConnection = true;
                 }
 
                 if (!string.IsNullOrEmpty(email1))
@@ -561,7 +555,7 @@ namespace LordaVel
                     datareader.Close();
                     datareader = null;
                 }
-                if (internalCls && connection != null)
+                if (bLocalConnection && connection != null)
                 {
                     connection.Close();
                     connection = null;
@@ -576,10 +570,10 @@ namespace LordaVel
         /// True only when a domain row that is not deleted matches. The out value is that domain's
         /// owner, or -1 otherwise. An empty domain skips the query.
         /// </summary>
-        internal static bool fnCheckIfDomainExists(string strDomain, MySql.Data.MySqlClient.MySqlConnection connection, out long nExistinDomainCorproateID)
+        internal static bool fnCheckIfDomainExists(string strDomain, MySql.Data.MySqlClient.MySqlConnection connection, out long nExistingDomainCorporateID)
         {
             bool blnDomainExists = false;
-            nExistinDomainCorproateID = -1;
+            nExistingDomainCorporateID = -1;
             MySqlDataReader datareader = null;
             MySqlCommand command = null;
             string strSql = "";
@@ -595,7 +589,7 @@ namespace LordaVel
                     if (datareader.Read())
                     {
                         blnDomainExists = true;
-                        nExistinDomainCorproateID = Convert.ToInt64(datareader["user_master_id"].ToString());
+                        nExistingDomainCorporateID = Convert.ToInt64(datareader["user_master_id"].ToString());
                     }
                     if (datareader != null)
                     {
@@ -624,7 +618,7 @@ namespace LordaVel
         /// matches. Database errors propagate to the caller, and the reader is still closed in
         /// finally.
         /// </summary>
-        internal static string fnGetCorprateAccountName(long nUserMasterID, MySql.Data.MySqlClient.MySqlConnection connection)
+        internal static string fnGetCorporateAccountName(long nUserMasterID, MySql.Data.MySqlClient.MySqlConnection connection)
         {
             string strCorporateName = "";
             MySqlDataReader datareader = null;
@@ -728,23 +722,23 @@ namespace LordaVel
                                 }
                                 if (nKeysID != -1)
                                 {
-                                    long nCoprorateUserMasterID = -1;
+                                    long nDomainCorporateUserMasterID = -1;
                                     strSql = "SELECT domains.user_master_id, r_domain_keys.allow_personal_configuration FROM domains,r_domain_keys WHERE domains.domain_id=r_domain_keys.domain_id AND r_domain_keys.keys_id=@keys_id";
                                     command = new MySqlCommand(strSql, connection);
                                     command.Parameters.Add("@keys_id", MySqlDbType.Int64).Value = nKeysID;
                                     datareader = command.ExecuteReader();
                                     if (datareader.Read())
                                     {
-                                        nCoprorateUserMasterID = Convert.ToInt64(datareader["user_master_id"].ToString());
+                                        nDomainCorporateUserMasterID = Convert.ToInt64(datareader["user_master_id"].ToString());
                                     }
                                     if (datareader != null)
                                     {
                                         datareader.Close();
                                         datareader = null;
                                     }
-                                    if (nCoprorateUserMasterID != -1)
+                                    if (nDomainCorporateUserMasterID != -1)
                                     {
-                                        nCorporateUserMasterID = nCoprorateUserMasterID;
+                                        nCorporateUserMasterID = nDomainCorporateUserMasterID;
                                     }
                                 }
                             }
@@ -827,7 +821,7 @@ namespace LordaVel
                 // The configured manager URL is loaded first so that callers get a URL even when
                 // no onsite row is found. A matching row replaces it with its own manager_url.
                 strManagerURL = fnGetConfigurationValueFor("manager_url", "https://manager.vendor.example");
-                if (nUserType == 3)
+                if (nUserType == (int)KHelperFunctions.KHelper.KUserType.kCORPORATE_USER_TYPE)
                 {
                     strSql = "SELECT * FROM onsite_configuration WHERE user_master_id=@user_master_id";
                     command = new MySqlCommand(strSql, connection);

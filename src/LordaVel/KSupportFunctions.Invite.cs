@@ -469,7 +469,7 @@ namespace LordaVel
         /// Counts the other non-deleted keys under the same user_master_id as strKeysID, excluding
         /// strKeysID itself. Zero means it is the only one.
         /// </summary>
-        internal static int fnHasSibblings(string strKeysID, MySqlConnection connection)
+        internal static int fnHasSiblings(string strKeysID, MySqlConnection connection)
         {
             int nResult = 0;
             MySqlDataReader DataReader = null;

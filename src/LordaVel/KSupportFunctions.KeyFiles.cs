@@ -113,8 +113,8 @@ namespace LordaVel
         {
             try
             {
-                string strUpdateQuerry = "UPDATE user_master SET need_to_back_up_keys=@need_to_back_up_keys WHERE user_master_id=@user_master_id";
-                MySqlCommand cmd = new MySqlCommand(strUpdateQuerry, connection);
+                string strUpdateQuery = "UPDATE user_master SET need_to_back_up_keys=@need_to_back_up_keys WHERE user_master_id=@user_master_id";
+                MySqlCommand cmd = new MySqlCommand(strUpdateQuery, connection);
                 cmd.Parameters.Add("@user_master_id", MySqlDbType.Int64).Value = nUserID;
                 if (value)
                 {

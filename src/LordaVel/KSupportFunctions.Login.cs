@@ -49,7 +49,7 @@ namespace LordaVel
                         // superuser is true only for user type 1. usertype carries the raw number
                         // for every type.
                         string strLoginReturn = "<login_data><token>" + strToken + "</token><superuser>";
-                        if (nUserType == 1)
+                        if (nUserType == (int)KHelper.KUserType.kADMINISTRATOR)
                         {
                             strLoginReturn += "true";
                         }
@@ -74,7 +74,7 @@ namespace LordaVel
                             if (strToken != "")
                             {
                                 string strLoginReturn = "<login_data><token>" + strToken + "</token><superuser>";
-                                if (nUserType == 1)
+                                if (nUserType == (int)KHelper.KUserType.kADMINISTRATOR)
                                 {
                                     strLoginReturn += "true";
                                 }
@@ -350,7 +350,7 @@ namespace LordaVel
                     // their keys with the password instead of comparing a hash. The flag is reset
                     // so that only that check can set it. bIgnorePassword skips it, as it skips
                     // the hash check.
-                    if (!bIgnorePassword && (nUserType == 4 || (nUserType == 3 && string.IsNullOrEmpty(strHashedPassword))))
+                    if (!bIgnorePassword && (nUserType == (int)KHelper.KUserType.kINDIVIDUAL_USER_TYPE || (nUserType == (int)KHelper.KUserType.kCORPORATE_USER_TYPE && string.IsNullOrEmpty(strHashedPassword))))
                     {
                         bLoginSuccessful = false;
                         long nEnterpriseUserID = -1;
@@ -369,7 +369,7 @@ namespace LordaVel
                                 List<string> colListOfEmailsRes = new List<string>();
                                 // Type 3 sends the keys of its domains that do not need the admin
                                 // key. Other types send their retail keys.
-                                if (nUserType == 3)
+                                if (nUserType == (int)KHelper.KUserType.kCORPORATE_USER_TYPE)
                                 {
                                     //get the list of emails for the user
                                     strQuery = "SELECT keysdata.email FROM domains, r_domain_keys, keysdata WHERE domains.user_master_id=@user_master_id AND domains.domain_id=r_domain_keys.domain_id and r_domain_keys.keys_id=keysdata.keys_id and keysdata.admin_needs_key=false";
@@ -435,7 +435,7 @@ namespace LordaVel
 
                                 string strAdminEmailToSend = "";
                                 string strAdminKeyToSend = "";
-                                if (nUserType == 3)
+                                if (nUserType == (int)KHelper.KUserType.kCORPORATE_USER_TYPE)
                                 {
                                     // The admin key is stored under an address built from the user
                                     // master ID, so ID 42 gives an address starting
@@ -483,7 +483,7 @@ namespace LordaVel
                             // admin not yet migrated switches to corporateadminfolder.
                             string strFileFolder = ConfigReader.ConfigReader.fnReadWebConfigData("individualfolder").ToString();
                             List<string> colListOfEmails = new List<string>();
-                            if (nUserType == 3)
+                            if (nUserType == (int)KHelper.KUserType.kCORPORATE_USER_TYPE)
                             {
                                 if (!fnCheckIfAdminHasBeenMigratedToNewFormat(nUserMasterID, connection))
                                 {
@@ -583,12 +583,12 @@ namespace LordaVel
                     // These steps take the plain password, which this method holds only while
                     // signing in, so the key backup check and the move to the new admin format
                     // happen here. Hybrid admins skip both.
-                    if (nUserType == 3)
+                    if (nUserType == (int)KHelper.KUserType.kCORPORATE_USER_TYPE)
                     {
                         string strAdminEmail = nUserMasterID.ToString() + "_admin_no_email@quatefen.com";
                         if (!bHybridUser)
                         {
-                            if (fnCheckKeysForRecuparation(nUserMasterID, strPlainPassword, connection))
+                            if (fnCheckKeysForRecuperation(nUserMasterID, strPlainPassword, connection))
                             {
                                 bUserNeedsToBackupIdentities = true;
                             }
@@ -609,10 +609,10 @@ namespace LordaVel
                         fnGenerateAdminKeyInCorporateFolderIfRequired(nUserMasterID, strAdminEmail, strPlainPassword, connection);
                     }
 
-                    if (nUserType == 4)
+                    if (nUserType == (int)KHelper.KUserType.kINDIVIDUAL_USER_TYPE)
                     {
                         fnGenerateAdminKeysIfThereIsARequest(nUserMasterID, strPlainPassword, connection);
-                        fnCheckKeysForRecuparationForIndividualUser(nUserMasterID, strPlainPassword, connection);
+                        fnCheckKeysForRecuperationForIndividualUser(nUserMasterID, strPlainPassword, connection);
                     }
                     // Helpers above may leave this method's reader variable set, so it is closed
                     // before the next command.

@@ -75,11 +75,11 @@ namespace LordaVel
                     // lookup. Other types need nothing more.
                     if (!(nuserMasterID == -1 || nUserType == -1))
                     {
-                        if (nUserType == 4)
+                        if (nUserType == (int)KHelper.KUserType.kINDIVIDUAL_USER_TYPE)
                         {
                             bUpdateResponseFields = true;
                         }
-                        else if (nUserType == 3)
+                        else if (nUserType == (int)KHelper.KUserType.kCORPORATE_USER_TYPE)
                         {
                             bIsCorporateUser = true;
                         }

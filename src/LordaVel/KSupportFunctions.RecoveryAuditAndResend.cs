@@ -13,7 +13,7 @@ namespace LordaVel
 		/// records marked admin_needs_to_secure_key for every non-deleted domain key. Returns true
 		/// when flagged keys were found and the user was marked to back up keys.
 		/// </summary>
-		static bool fnCheckKeysForRecuparation(
+		static bool fnCheckKeysForRecuperation(
 			long nUserMasterID,
 			string strPasswordPlain,
 			MySql.Data.MySqlClient.MySqlConnection connection)
@@ -176,7 +176,7 @@ namespace LordaVel
 		/// Exceptions are logged and swallowed, so a later failure still returns true if an earlier
 		/// key succeeded.
 		/// </summary>
-		static bool fnCheckKeysForRecuparationForIndividualUser(
+		static bool fnCheckKeysForRecuperationForIndividualUser(
 			long nUserMasterID, 
 			string strPasswordPlain,
 			MySql.Data.MySqlClient.MySqlConnection connection)

@@ -744,7 +744,7 @@ namespace LordaVel
                         dr = null;
                     }
                     //if not a hybrid user then we should treat it like we couldn't find the user.
-                    if (lUserId != -1 && bIsHybrid != false && nUserType == 3/*account user*/)
+                    if (lUserId != -1 && bIsHybrid != false && nUserType == (int)KHelperFunctions.KHelper.KUserType.kCORPORATE_USER_TYPE)
                     {
                         nUserMasterID = lUserId;
                     }

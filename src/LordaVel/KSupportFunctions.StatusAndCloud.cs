@@ -200,7 +200,7 @@ namespace LordaVel
         }
 
         internal static string fnGetRevokedKeys(string strEmailAddress, long nUserMasterID, MySqlConnection connection,
-        string strAdminEmail = "", string strAdminstratorPrivateKey = "", string strUnsecureAdminPassword = "")
+        string strAdminEmail = "", string strAdministratorPrivateKey = "", string strUnsecureAdminPassword = "")
         {
             string outputXml = "";
             string SQL_Query = "";
@@ -234,7 +234,7 @@ namespace LordaVel
                     string strTemporaryData = "";
                     if (!string.IsNullOrEmpty(strAdminEmail))
                     {
-                        strTemporaryData = fnReadKeyFileData(strCorporateAdminFolderPath, strKeyFileName, true, strAdminEmail, strAdminstratorPrivateKey, strUnsecureAdminPassword);
+                        strTemporaryData = fnReadKeyFileData(strCorporateAdminFolderPath, strKeyFileName, true, strAdminEmail, strAdministratorPrivateKey, strUnsecureAdminPassword);
                     }
                     else
                     {

@@ -248,7 +248,7 @@ namespace LordaVel
                                 {
                                     //	Add in user master
                                     string user_master_temp_id = "";
-                                    bRetVal = fnUserMaster_Insert(out user_master_temp_id, connection, ref trans, email, "", "", "", false, null, null, null, null, null, null, null, null, null, null, null, 4, null, -1, null, false, strTempKeysID);
+                                    bRetVal = fnUserMaster_Insert(out user_master_temp_id, connection, ref trans, email, "", "", "", false, null, null, null, null, null, null, null, null, null, null, null, (int)KHelperFunctions.KHelper.KUserType.kINDIVIDUAL_USER_TYPE, null, -1, null, false, strTempKeysID);
 
 
 
