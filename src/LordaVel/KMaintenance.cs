@@ -332,10 +332,10 @@ namespace LordaVel
 
                 while (reader.Read())
                 {
-                    string strExchageKeyName = reader["keyfilename"].ToString();
+                    string strExchangeKeyName = reader["keyfilename"].ToString();
 
                     string strEncryptionFile;
-                    strEncryptionFile = KSupportFunctions.fnReadKeyFileData(strIndividualsFolder, strExchageKeyName, false, null, null, null);
+                    strEncryptionFile = KSupportFunctions.fnReadKeyFileData(strIndividualsFolder, strExchangeKeyName, false, null, null, null);
                     if (!string.IsNullOrEmpty(strEncryptionFile))
                     {
                         byte[] fileContents = Convert.FromBase64String(strEncryptionFile);
@@ -345,9 +345,9 @@ namespace LordaVel
                         {
                             string strDecryptionKey = Convert.ToBase64String(srPlainTextBytes);
                             strXMLIndividuals += "<galakeyringkey>";
-                            strXMLIndividuals += "<EMAIL_" + strExchageKeyName.Replace("@", "___") + ">";
+                            strXMLIndividuals += "<EMAIL_" + strExchangeKeyName.Replace("@", "___") + ">";
                             strXMLIndividuals += strDecryptionKey;
-                            strXMLIndividuals += "</EMAIL_" + strExchageKeyName.Replace("@", "___") + ">";
+                            strXMLIndividuals += "</EMAIL_" + strExchangeKeyName.Replace("@", "___") + ">";
                             strXMLIndividuals += "</galakeyringkey>";
                         }
                     }
@@ -670,10 +670,10 @@ namespace LordaVel
 
                 while (reader.Read())
                 {
-                    string strExchageKeyName = reader["keyfilename"].ToString();
+                    string strExchangeKeyName = reader["keyfilename"].ToString();
 
                     string strEncryptionFile;
-                    strEncryptionFile = KSupportFunctions.fnReadKeyFileData(strAdminFolder, strExchageKeyName, false, null, null, null);
+                    strEncryptionFile = KSupportFunctions.fnReadKeyFileData(strAdminFolder, strExchangeKeyName, false, null, null, null);
                     if (!string.IsNullOrEmpty(strEncryptionFile))
                     {
                         byte[] fileContents = Convert.FromBase64String(strEncryptionFile);
@@ -683,9 +683,9 @@ namespace LordaVel
                         {
                             string strDecryptionKey = Convert.ToBase64String(srPlainTextBytes);
                             strXMLDomains += "<galakeyringkey>";
-                            strXMLDomains += "<EMAIL_" + strExchageKeyName.Replace("@", "___") + ">";
+                            strXMLDomains += "<EMAIL_" + strExchangeKeyName.Replace("@", "___") + ">";
                             strXMLDomains += strDecryptionKey;
-                            strXMLDomains += "</EMAIL_" + strExchageKeyName.Replace("@", "___") + ">";
+                            strXMLDomains += "</EMAIL_" + strExchangeKeyName.Replace("@", "___") + ">";
                             strXMLDomains += "</galakeyringkey>";
                         }
                     }
@@ -742,11 +742,11 @@ namespace LordaVel
             {
                 string strSQLIndividual = "";
 
-                if (nUserType == 3)
+                if (nUserType == (int)KHelper.KUserType.kCORPORATE_USER_TYPE)
                 {
                     strSQLIndividual = "SELECT keysdata.* FROM keysdata WHERE email='" + nUserID.ToString() + "_admin_no_email@quatefen.com'";
                 }
-                else if (nUserType == 4)
+                else if (nUserType == (int)KHelper.KUserType.kINDIVIDUAL_USER_TYPE)
                 {
                     strSQLIndividual = "SELECT keysdata.* FROM keysdata, r_retail_users_keys ";
                     strSQLIndividual += " WHERE r_retail_users_keys.user_master_id=" + MySqlHelper.EscapeString(nUserID.ToString()) + " ";
@@ -759,7 +759,7 @@ namespace LordaVel
                 }
 
                 cmdIndividual = new MySqlCommand(strSQLIndividual, connection);
-                if (nUserType == 4 && strKeysIDToChangePassword.Trim() != "")
+                if (nUserType == (int)KHelper.KUserType.kINDIVIDUAL_USER_TYPE && strKeysIDToChangePassword.Trim() != "")
                 {
                     cmdIndividual.Parameters.AddWithValue("@keys_id", strKeysIDToChangePassword);
                 }
@@ -843,7 +843,7 @@ namespace LordaVel
                                 FILENAME_PAIRS pairs = new FILENAME_PAIRS();
 
                                 string strTempFileName = "";
-                                if (nUserType == 3)
+                                if (nUserType == (int)KHelper.KUserType.kCORPORATE_USER_TYPE)
                                 {
                                     strTempFileName = strIndividualsFolder + strDecryptionKey + ".NEW";
                                     using (StreamWriter writer = new StreamWriter(strTempFileName))
@@ -853,7 +853,7 @@ namespace LordaVel
 
                                     pairs.strOldFileName = strIndividualsFolder + strDecryptionKey;
                                 }
-                                else if (nUserType == 4)
+                                else if (nUserType == (int)KHelper.KUserType.kINDIVIDUAL_USER_TYPE)
                                 {
                                     strTempFileName = strIndividualsFolder + strDecryptionKey + ".NEW";
                                     using (StreamWriter writer = new StreamWriter(strTempFileName))
@@ -984,29 +984,29 @@ namespace LordaVel
 
             try
             {
-                int nRowsEffected = 0;
-                if (nUserType != 4 && nUserType != 3)
+                int nRowsAffected = 0;
+                if (nUserType != (int)KHelper.KUserType.kINDIVIDUAL_USER_TYPE && nUserType != (int)KHelper.KUserType.kCORPORATE_USER_TYPE)
                 {
                     string strPassword = KSecure.SimpleHash.ComputeHash(newPassword, "SHA512", false);
 
                     string strSQL = "UPDATE user_master SET pass='" + MySqlHelper.EscapeString(strPassword) + "',changepassword=false, " +
                         "modified=UTC_TIMESTAMP WHERE user_master_id=" + MySqlHelper.EscapeString(nUserID.ToString());
                     cmdTransaction = new MySqlCommand(strSQL, connection, transaction);
-                    nRowsEffected = cmdTransaction.ExecuteNonQuery();
+                    nRowsAffected = cmdTransaction.ExecuteNonQuery();
                 }
                 else
                 {
                     string strSQL = "UPDATE user_master SET pass='',changepassword=false, " + "modified=UTC_TIMESTAMP WHERE user_master_id=" + MySqlHelper.EscapeString(nUserID.ToString());
                     cmdTransaction = new MySqlCommand(strSQL, connection, transaction);
-                    nRowsEffected = cmdTransaction.ExecuteNonQuery();
+                    nRowsAffected = cmdTransaction.ExecuteNonQuery();
                 }
 
-                if (nRowsEffected > 0)
+                if (nRowsAffected > 0)
                 {
 
                     bool bSucceeded = true;
 
-                    if (nUserType == 4 || nUserType == 3)
+                    if (nUserType == (int)KHelper.KUserType.kINDIVIDUAL_USER_TYPE || nUserType == (int)KHelper.KUserType.kCORPORATE_USER_TYPE)
                     {
                         // lets go and read the identities and also do this
                         bSucceeded = KMaintenance.fnReplacePasswordOnIdentities(nUserID, nUserType, oldPassword, newPassword, connection, out listFile);
@@ -1116,7 +1116,7 @@ namespace LordaVel
         }
 
         internal static bool fnReplacePasswordOnTheKeysWithBackup(ref MySqlTransaction transaction, MySqlConnection connection, string oldPassword, string newPassword, long nUserID, long nUserType,
-            bool bAllowQuatefenToManageIdenity, string strQuestion1ID, string strQuestion2ID, string strQuestion3ID, string strAnswer1,
+            bool bAllowQuatefenToManageIdentity, string strQuestion1ID, string strQuestion2ID, string strQuestion3ID, string strAnswer1,
             string strAnswer2, string strAnswer3)
         {
             bool bSuccess = false;
@@ -1127,13 +1127,13 @@ namespace LordaVel
 
             try
             {
-                int nRowsEffected = 0;
+                int nRowsAffected = 0;
                 
                     string strSQL = "UPDATE user_master SET pass='',changepassword=false, " + "modified=UTC_TIMESTAMP WHERE user_master_id=" + MySqlHelper.EscapeString(nUserID.ToString());
                     cmdTransaction = new MySqlCommand(strSQL, connection, transaction);
-                    nRowsEffected = cmdTransaction.ExecuteNonQuery();               
+                    nRowsAffected = cmdTransaction.ExecuteNonQuery();               
 
-                if (nRowsEffected > 0)
+                if (nRowsAffected > 0)
                 {
 
                     bool bSucceeded = true;
@@ -1156,7 +1156,7 @@ namespace LordaVel
                                 string strDecryptionKey = Path.GetFileName(strActual);
 
                                 // Now lets also secure it (a key's pair, not that of a mobile copy)
-                                if(strTemporaryFile != "" && !fnSecureKeys(strDecryptionKey, newPassword, bAllowQuatefenToManageIdenity, strQuestion1ID, strAnswer1, strQuestion2ID, strAnswer2, strQuestion3ID, strAnswer3))
+                                if(strTemporaryFile != "" && !fnSecureKeys(strDecryptionKey, newPassword, bAllowQuatefenToManageIdentity, strQuestion1ID, strAnswer1, strQuestion2ID, strAnswer2, strQuestion3ID, strAnswer3))
                                 {
                                     KHelper.fnCaptureExceptionToLogs("Maintenance", "Maintenance", "fnReplacePasswordOnTheKeysWithBackup", null, "Could not generate the secure keys for: " + strDecryptionKey);
                                 }
@@ -1260,12 +1260,12 @@ namespace LordaVel
             {
                 string strPassword = KSecure.SimpleHash.ComputeHash(newPassword, "SHA512", false);
 
-                int nRowsEffected = 1;
+                int nRowsAffected = 1;
 
                 if (bChangePasswordOnUserMasterAccount)
                 {
                     string strSQL = "";
-                    if (nUserType != 4)
+                    if (nUserType != (int)KHelper.KUserType.kINDIVIDUAL_USER_TYPE)
                     {
                         strSQL = "UPDATE user_master SET pass='" + MySqlHelper.EscapeString(strPassword) + "',changepassword=" + bChangePassword.ToString() + ", " +
                             "modified=UTC_TIMESTAMP WHERE user_master_id=" + MySqlHelper.EscapeString(nUserID.ToString());
@@ -1276,16 +1276,16 @@ namespace LordaVel
                             "modified=UTC_TIMESTAMP WHERE user_master_id=" + MySqlHelper.EscapeString(nUserID.ToString());
                     }
                     cmdTransaction = new MySqlCommand(strSQL, connection, transaction);
-                    nRowsEffected = cmdTransaction.ExecuteNonQuery();
+                    nRowsAffected = cmdTransaction.ExecuteNonQuery();
                 }
 
 
-                if (nRowsEffected > 0)
+                if (nRowsAffected > 0)
                 {
 
                     bool bSucceeded = true;
 
-                    if (nUserType == 4 || nUserType == 3)
+                    if (nUserType == (int)KHelper.KUserType.kINDIVIDUAL_USER_TYPE || nUserType == (int)KHelper.KUserType.kCORPORATE_USER_TYPE)
                     {
                         // lets go and read the identities and also do this
                         bSucceeded = KMaintenance.fnReplacePasswordOnIdentities(nUserID, nUserType, oldPassword, newPassword, connection, out listFile, strKeysID);
@@ -1484,7 +1484,7 @@ namespace LordaVel
             return bOk;
         }
 
-        public static bool fnSecureKeys(string decryptionkey, string strPassword, bool bAllowQuatefenToManageIdenity,
+        public static bool fnSecureKeys(string decryptionkey, string strPassword, bool bAllowQuatefenToManageIdentity,
             string strQuestion1ID, string strAnswer1, string strQuestion2ID, string strAnswer2, string strQuestion3ID, string strAnswer3)
         {
             bool bSuccess = false;
@@ -1502,7 +1502,7 @@ namespace LordaVel
                     string strFilePath = "";
                     string key = "";
 
-                    if (bAllowQuatefenToManageIdenity)
+                    if (bAllowQuatefenToManageIdentity)
                     {
                         // Delet eold secure file
                         strFilePath = Path.Combine(strIndividualsFolder, decryptionkey + ".quatefen");
@@ -1589,7 +1589,7 @@ namespace LordaVel
 
                             string strTrustiveDecryptionFilePath = Path.Combine(strIndividualsFolder, strDecryptionFileName);
                             string strIOSDecryptionFilePath = Path.Combine(strIndividualsFolder, strDecryptionFileName + ".symm");
-                            string strIOSDecryptionSensitveFilePath = Path.Combine(strIndividualsFolder, strDecryptionFileName + ".symmsensi");
+                            string strIOSDecryptionSensitiveFilePath = Path.Combine(strIndividualsFolder, strDecryptionFileName + ".symmsensi");
 
                             if (File.Exists(strTrustiveDecryptionFilePath))
                             {
@@ -1623,18 +1623,18 @@ namespace LordaVel
                                 writer.Write(strDecryptionEncryptedIOS.ToString());
                             }
 
-                            if (File.Exists(strIOSDecryptionSensitveFilePath))
+                            if (File.Exists(strIOSDecryptionSensitiveFilePath))
                             {
                                 try
                                 {
-                                    File.Delete(strIOSDecryptionSensitveFilePath);
+                                    File.Delete(strIOSDecryptionSensitiveFilePath);
                                 }
                                 catch (Exception)
                                 {
                                 }
                             }
 
-                            using (StreamWriter writer = new StreamWriter(strIOSDecryptionSensitveFilePath))
+                            using (StreamWriter writer = new StreamWriter(strIOSDecryptionSensitiveFilePath))
                             {
                                 writer.Write(strDecryptionEncryptedIOSSense.ToString());
                             }
@@ -1698,7 +1698,7 @@ namespace LordaVel
 
                             string strTrustiveDecryptionFilePath = Path.Combine(strIndividualsFolder, strDecryptionFileName);
                             string strIOSDecryptionFilePath = Path.Combine(strIndividualsFolder, strDecryptionFileName + ".symm");
-                            string strIOSDecryptionSensitveFilePath = Path.Combine(strIndividualsFolder, strDecryptionFileName + ".symmsensi");
+                            string strIOSDecryptionSensitiveFilePath = Path.Combine(strIndividualsFolder, strDecryptionFileName + ".symmsensi");
 
                             if (File.Exists(strTrustiveDecryptionFilePath))
                             {
@@ -1732,18 +1732,18 @@ namespace LordaVel
                                 writer.Write(strDecryptionEncryptedIOS.ToString());
                             }
 
-                            if (File.Exists(strIOSDecryptionSensitveFilePath))
+                            if (File.Exists(strIOSDecryptionSensitiveFilePath))
                             {
                                 try
                                 {
-                                    File.Delete(strIOSDecryptionSensitveFilePath);
+                                    File.Delete(strIOSDecryptionSensitiveFilePath);
                                 }
                                 catch (Exception)
                                 {
                                 }
                             }
 
-                            using (StreamWriter writer = new StreamWriter(strIOSDecryptionSensitveFilePath))
+                            using (StreamWriter writer = new StreamWriter(strIOSDecryptionSensitiveFilePath))
                             {
                                 writer.Write(strDecryptionEncryptedIOSSense.ToString());
                             }
