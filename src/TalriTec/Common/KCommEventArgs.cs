@@ -20,10 +20,10 @@ namespace TalriTec.Common
                 myDoc.LoadXml(strResult);
                 // A missing result, message or data element gives a null node here, so a
                 // NullReferenceException is thrown.
-                string strResult1 = myDoc.GetElementsByTagName("result")[0].InnerText;                
+                string strResultText = myDoc.GetElementsByTagName("result")[0].InnerText;                
                 // Only the exact lowercase text "false" means failure. "False", "0" or an empty
                 // element all count as success.
-                if(strResult1 == "false")
+                if(strResultText == "false")
                 {
                     m_bResult = false;
                 }
