@@ -219,10 +219,10 @@ namespace LordaVel
                     XmlElement resultelement_invitation_status = xmlresultdoc.CreateElement("invitation_status");
 
                     string strInvitationCommand = "SELECT user_master_id from r_retail_users_keys WHERE keys_id=@keys_id";
-                    MySqlCommand semailcommand = new MySqlCommand(strInvitationCommand, connection);
-                    semailcommand.Parameters.AddWithValue("@keys_id", strKeysID);
+                    MySqlCommand invitationCommand = new MySqlCommand(strInvitationCommand, connection);
+                    invitationCommand.Parameters.AddWithValue("@keys_id", strKeysID);
 
-                    dr = (MySqlDataReader)semailcommand.ExecuteReader();
+                    dr = invitationCommand.ExecuteReader();
                     // Any matching link row counts as accepted; the user_master_id value itself is
                     // never read.
                     if (dr.Read())
@@ -973,7 +973,7 @@ namespace LordaVel
                                     string strFieldValue = dr[strColumnName].ToString();
 
                                     XmlElement resultelement_fieldname = xmlresultdoc.CreateElement(strColumnName);
-                                    resultelement_fieldname.InnerText = strFieldValue.ToString();
+                                    resultelement_fieldname.InnerText = strFieldValue;
                                     xnCurrentRow.AppendChild(resultelement_fieldname);
                                     }
                                 }
@@ -1252,7 +1252,7 @@ int nQuatefenRingKeyCount=0;
                     commandEmail.Parameters.AddWithValue("@user_master_id", strCompanyUsersID);
                 }
                 commandEmail.Parameters.AddWithValue("@company_name", strCompanyName);
-                dr = (MySqlDataReader)commandEmail.ExecuteReader();
+                dr = commandEmail.ExecuteReader();
                 // Only existence is tested; no row is read.
                 if (dr.HasRows)
                 {
@@ -1320,7 +1320,7 @@ int nQuatefenRingKeyCount=0;
                     commandEmail.Parameters.AddWithValue("@domain_id", strDomainID);
                 }
                 commandEmail.Parameters.AddWithValue("@domain", strDomainName);
-                dr = (MySqlDataReader)commandEmail.ExecuteReader();
+                dr = commandEmail.ExecuteReader();
                 if (dr.HasRows)
                 {
                     bResult = false;//means is not unique....
@@ -1350,7 +1350,7 @@ int nQuatefenRingKeyCount=0;
 
                     strTemp = "SELECT * FROM keysdata where email like '%@"+MySqlHelper.EscapeString(strDomainName)+"'";
                commandEmail = new MySqlCommand(strTemp, connection);
-                dr = (MySqlDataReader)commandEmail.ExecuteReader();
+                dr = commandEmail.ExecuteReader();
                 if (dr.HasRows)
                 {
                     bResult = false;//means is not unique....

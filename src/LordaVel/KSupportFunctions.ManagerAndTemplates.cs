@@ -466,9 +466,9 @@ namespace LordaVel
 
                 
                 //Enable Attchment Review
-                XmlElement enableattachmenmtreviewtag = newxmldoc.CreateElement("corporate_user_addons_outlook_only_enable_attachment_review");
-                enableattachmenmtreviewtag.InnerText = bCorporateUserAddonsAllowOutlookOnlyEnableAttachmentReview.ToString();
-                parentNode.AppendChild(enableattachmenmtreviewtag);
+                XmlElement enableattachmentreviewtag = newxmldoc.CreateElement("corporate_user_addons_outlook_only_enable_attachment_review");
+                enableattachmentreviewtag.InnerText = bCorporateUserAddonsAllowOutlookOnlyEnableAttachmentReview.ToString();
+                parentNode.AppendChild(enableattachmentreviewtag);
 
 
                 //Enable Valid From

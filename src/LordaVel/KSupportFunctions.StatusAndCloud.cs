@@ -479,14 +479,14 @@ namespace LordaVel
             mode = "cloud";
             privatekeyvalueref = "";
             MySqlDataReader recordSet = null;
-            MySqlCommand das = null;
+            MySqlCommand command = null;
             string SQLStatement = "";
             try
             {
                 SQLStatement = "SELECT * from corporate_configurations WHERE user_master_id=@user_master_id";
-                das = new MySqlCommand(SQLStatement, connection);
-                das.Parameters.Add("@user_master_id", MySqlDbType.Int64).Value = nCorporateUserMasterID;
-                recordSet = das.ExecuteReader();
+                command = new MySqlCommand(SQLStatement, connection);
+                command.Parameters.Add("@user_master_id", MySqlDbType.Int64).Value = nCorporateUserMasterID;
+                recordSet = command.ExecuteReader();
                 if (recordSet.Read())
                 {
                     if (!System.DBNull.Value.Equals(recordSet["aws_loginid"]))
@@ -551,13 +551,12 @@ namespace LordaVel
                 try
                 {
                     SQLStatement = "SELECT ishybridgssenabled FROM user_master WHERE user_master_id=@user_master_id";
-                    das = new MySqlCommand(SQLStatement, connection);
-                    das.Parameters.Add("@user_master_id", MySqlDbType.Int64).Value = nCorporateUserMasterID;
-                    recordSet = das.ExecuteReader();
+                    command = new MySqlCommand(SQLStatement, connection);
+                    command.Parameters.Add("@user_master_id", MySqlDbType.Int64).Value = nCorporateUserMasterID;
+                    recordSet = command.ExecuteReader();
                     if (recordSet.Read())
                     {
-                        string istrtrue = recordSet["ishybridgssenabled"].ToString();
-                        bIsHybridGSSEnabled = Convert.ToBoolean(istrtrue);
+                        bIsHybridGSSEnabled = Convert.ToBoolean(recordSet["ishybridgssenabled"].ToString());
                     }
                     if (recordSet != null)
                     {
@@ -600,7 +599,7 @@ namespace LordaVel
             bool functionReturnValue = false;
             nCorporateUserMasterID = -1;
             MySqlDataReader recordSet = null;
-            MySqlCommand das = null;
+            MySqlCommand command = null;
             string SQLStatement = "";
             try
             {
@@ -608,9 +607,9 @@ namespace LordaVel
                 if (!string.IsNullOrEmpty(strDomain))
                 {
                     SQLStatement = "SELECT user_master_id FROM domains WHERE domain=@domain";
-                    das = new MySqlCommand(SQLStatement, connection);
-                    das.Parameters.Add("@domain", MySqlDbType.VarChar).Value = strDomain;
-                    recordSet = das.ExecuteReader();
+                    command = new MySqlCommand(SQLStatement, connection);
+                    command.Parameters.Add("@domain", MySqlDbType.VarChar).Value = strDomain;
+                    recordSet = command.ExecuteReader();
                     if (recordSet.Read())
                     {
                         nCorporateUserMasterID = Convert.ToInt64(recordSet["user_master_id"].ToString());
@@ -646,14 +645,14 @@ namespace LordaVel
             bool functionReturnValue = false;
             strLinkedEmail = "";
             string SQLStatement = "";
-            MySqlCommand das = null;
+            MySqlCommand command = null;
             MySqlDataReader recordSet = null;
             try
             {
                 SQLStatement = "SELECT aliases.aliasemail, keysdata.email FROM aliases,keysdata WHERE aliasemail=@aliasemail AND aliases.keys_id=keysdata.keys_id";
-                das = new MySqlCommand(SQLStatement, connection);
-                das.Parameters.Add("@aliasemail", MySqlDbType.VarChar).Value = strEmail;
-                recordSet = das.ExecuteReader();
+                command = new MySqlCommand(SQLStatement, connection);
+                command.Parameters.Add("@aliasemail", MySqlDbType.VarChar).Value = strEmail;
+                recordSet = command.ExecuteReader();
                 if (recordSet.Read())
                 {
                     strLinkedEmail = recordSet["email"].ToString();
