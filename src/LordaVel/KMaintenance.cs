@@ -165,7 +165,7 @@ namespace LordaVel
                                     strTempFileName = strIndividualsFolder + strDecryptionKey + ".NEW";
                                     using (StreamWriter writer = new StreamWriter(strTempFileName))
                                     {
-                                        writer.Write(strDecryptionFileNew.ToString());
+                                        writer.Write(strDecryptionFileNew);
                                     }
 
                                     pairs.strOldFileName = strIndividualsFolder + strDecryptionKey;
@@ -848,7 +848,7 @@ namespace LordaVel
                                     strTempFileName = strIndividualsFolder + strDecryptionKey + ".NEW";
                                     using (StreamWriter writer = new StreamWriter(strTempFileName))
                                     {
-                                        writer.Write(strDecryptionEncrypted.ToString());
+                                        writer.Write(strDecryptionEncrypted);
                                     }
 
                                     pairs.strOldFileName = strIndividualsFolder + strDecryptionKey;
@@ -858,7 +858,7 @@ namespace LordaVel
                                     strTempFileName = strIndividualsFolder + strDecryptionKey + ".NEW";
                                     using (StreamWriter writer = new StreamWriter(strTempFileName))
                                     {
-                                        writer.Write(strDecryptionEncrypted.ToString());
+                                        writer.Write(strDecryptionEncrypted);
                                     }
 
                                     string strDecryptionFileNameIOS = strIndividualsFolder + strDecryptionKey + ".symm";
@@ -878,7 +878,7 @@ namespace LordaVel
                                         }
                                         using (StreamWriter writer2 = new StreamWriter(strDecryptionFileNameIOS))
                                         {
-                                            writer2.Write(strDecryptionEncryptedIOS.ToString());
+                                            writer2.Write(strDecryptionEncryptedIOS);
                                         }
                                     }
                                     catch (Exception)
@@ -906,7 +906,7 @@ namespace LordaVel
 
                                             using (StreamWriter writer2 = new StreamWriter(strDecryptionFileNameIOSSense))
                                             {
-                                                writer2.Write(strDecryptionEncryptedIOSSense.ToString());
+                                                writer2.Write(strDecryptionEncryptedIOSSense);
                                             }
                                         }
                                         catch (Exception)
@@ -1604,7 +1604,7 @@ namespace LordaVel
 
                             using (StreamWriter writer = new StreamWriter(strTrustiveDecryptionFilePath))
                             {
-                                writer.Write(strDecryptionEncrypted.ToString());
+                                writer.Write(strDecryptionEncrypted);
                             }
 
                             if (File.Exists(strIOSDecryptionFilePath))
@@ -1620,7 +1620,7 @@ namespace LordaVel
 
                             using (StreamWriter writer = new StreamWriter(strIOSDecryptionFilePath))
                             {
-                                writer.Write(strDecryptionEncryptedIOS.ToString());
+                                writer.Write(strDecryptionEncryptedIOS);
                             }
 
                             if (File.Exists(strIOSDecryptionSensitiveFilePath))
@@ -1636,7 +1636,7 @@ namespace LordaVel
 
                             using (StreamWriter writer = new StreamWriter(strIOSDecryptionSensitiveFilePath))
                             {
-                                writer.Write(strDecryptionEncryptedIOSSense.ToString());
+                                writer.Write(strDecryptionEncryptedIOSSense);
                             }
 
 
@@ -1713,7 +1713,7 @@ namespace LordaVel
 
                             using (StreamWriter writer = new StreamWriter(strTrustiveDecryptionFilePath))
                             {
-                                writer.Write(strDecryptionEncrypted.ToString());
+                                writer.Write(strDecryptionEncrypted);
                             }
 
                             if (File.Exists(strIOSDecryptionFilePath))
@@ -1729,7 +1729,7 @@ namespace LordaVel
 
                             using (StreamWriter writer = new StreamWriter(strIOSDecryptionFilePath))
                             {
-                                writer.Write(strDecryptionEncryptedIOS.ToString());
+                                writer.Write(strDecryptionEncryptedIOS);
                             }
 
                             if (File.Exists(strIOSDecryptionSensitiveFilePath))
@@ -1745,7 +1745,7 @@ namespace LordaVel
 
                             using (StreamWriter writer = new StreamWriter(strIOSDecryptionSensitiveFilePath))
                             {
-                                writer.Write(strDecryptionEncryptedIOSSense.ToString());
+                                writer.Write(strDecryptionEncryptedIOSSense);
                             }
 
 

@@ -127,7 +127,7 @@ namespace LordaVel
         /// Read and before the row is changed. The primary key column is skipped and used only in
         /// WHERE.
         /// </summary>
-        internal static String fnGetRollBackQuery(MySqlDataReader reader, String strTableName,String strPrimaryKey, String strPrimayKeyValue)
+        internal static String fnGetRollBackQuery(MySqlDataReader reader, String strTableName,String strPrimaryKey, String strPrimaryKeyValue)
         {
             String strQry = "UPDATE " + strTableName + " SET ";
             try
@@ -136,8 +136,8 @@ namespace LordaVel
 
                 for (int nIndex = 0; nIndex < reader.FieldCount; nIndex++)
                 {
-                    String strColumName = reader.GetName(nIndex);
-                    if (!strColumName.Equals(strPrimaryKey, StringComparison.InvariantCultureIgnoreCase))
+                    String strColumnName = reader.GetName(nIndex);
+                    if (!strColumnName.Equals(strPrimaryKey, StringComparison.InvariantCultureIgnoreCase))
                     {
                         if (!DBNull.Value.Equals(reader.GetValue(nIndex)))
                         {
@@ -146,23 +146,23 @@ namespace LordaVel
                             if (reader.GetValue(nIndex) is DateTime)
                             {
                                 DateTime dt = KHelper.fnConvertToDateTimeAsDateTime(reader[nIndex].ToString());
-                                strQry += "`" + strColumName + "`='" + dt.ToString("yyyy-MM-dd HH:mm:ss") + "'";
+                                strQry += "`" + strColumnName + "`='" + dt.ToString("yyyy-MM-dd HH:mm:ss") + "'";
                             }                            
                             else if (reader.GetDataTypeName(nIndex).Equals("TINYINT", StringComparison.InvariantCultureIgnoreCase))
                             {
                                 // TINYINT values are written unquoted.
-                                strQry += "`" + strColumName + "`=" + reader.GetValue(nIndex);
+                                strQry += "`" + strColumnName + "`=" + reader.GetValue(nIndex);
                             }
                             else
                             {                                
-                                strQry += "`" + strColumName + "`='" + MySqlHelper.EscapeString(reader.GetValue(nIndex).ToString()) + "'";                                
+                                strQry += "`" + strColumnName + "`='" + MySqlHelper.EscapeString(reader.GetValue(nIndex).ToString()) + "'";                                
                             }
 
                         }
                         else
                         {
                             // A NULL column is restored as SQL null, not as an empty string.
-                            strQry += "`" + strColumName + "`=null";
+                            strQry += "`" + strColumnName + "`=null";
                         }
                         if (nIndex != reader.FieldCount - 1)
                         {
@@ -173,7 +173,7 @@ namespace LordaVel
                 // A key read as the last column leaves a comma behind, which goes. The key value
                 // is quoted and escaped, and a null key becomes ''.
                 strQry = strQry.TrimEnd(',');
-                strQry += " WHERE `" + strPrimaryKey + "`='" + MySqlHelper.EscapeString(strPrimayKeyValue ?? "") + "'";
+                strQry += " WHERE `" + strPrimaryKey + "`='" + MySqlHelper.EscapeString(strPrimaryKeyValue ?? "") + "'";
                 
             }
             catch (Exception ex)
